@@ -1,0 +1,74 @@
+using System;
+using PixelPfusch.Host;
+using PixelPfusch.Saver;
+
+/// <summary>
+/// Bildschirmschoner-Einstieg: <c>pixelpfusch</c> = Vollbild bis zur Eingabe,
+/// <c>--window</c> = im Fenster, <c>-window-id N</c> = in ein vorhandenes Fenster.
+/// </summary>
+internal class Program
+{
+    private static int Main(string[] args)
+    {
+        // UTF-8 output so the usage text with its en dash and umlauts prints correctly on any
+        // console encoding.
+        Console.OutputEncoding = System.Text.Encoding.UTF8;
+        // XSCREENSAVER_WINDOW is passed in so the -root mode can pick up the window a screensaver
+        // host hands over.
+        var args2 = SaverOptions.Parse(args, Environment.GetEnvironmentVariable("XSCREENSAVER_WINDOW"));
+        if (args2.Help)
+        {
+            Console.WriteLine(Usage);
+            return 0;
+        }
+        // A parse error exits with code 2 after printing the error and usage, separate from code 1
+        // used for runtime failures.
+        if (args2.Error is not null)
+        {
+            Console.Error.WriteLine(args2.Error);
+            Console.Error.WriteLine(Usage);
+            return 2;
+        }
+        if (args2.ShowConfig)
+        {
+            // Saving the loaded settings creates the file with its current values, so the printed
+            // path exists for editing.
+            if (!File.Exists(ScreensaverSettings.FilePath)) ScreensaverSettings.Load().Save();
+            Console.WriteLine(ScreensaverSettings.FilePath);
+            return 0;
+        }
+        // Command-line overrides are applied on top of the stored settings and only affect this
+        // start.
+        var settings = args2.Apply(ScreensaverSettings.Load());
+        AppLog.Info($"PixelPfusch screensaver starting on {Environment.OSVersion} (args: {string.Join(' ', args)})");
+        try
+        {
+            // Dispose tears down windows, shows the cursor again and quits SDL even when Run
+            // throws.
+            using var saver = new SdlSaver(args2, settings);
+            return saver.Run();
+        }
+        catch (Exception e)
+        {
+            AppLog.Error("screensaver", e);
+            Console.Error.WriteLine("PixelPfusch: " + e.Message);
+            return 1;
+        }
+    }
+
+    private const string Usage =
+        """
+        PixelPfusch – Bildschirmschoner (macOS/Linux)
+
+          pixelpfusch                 Vollbild auf allen Bildschirmen, beliebige Eingabe beendet
+          pixelpfusch --window        im Fenster ausprobieren (Esc beendet)
+          pixelpfusch -root           als xscreensaver-Hack ($XSCREENSAVER_WINDOW bzw. Root-Fenster)
+          pixelpfusch -window-id ID   in ein vorhandenes X11-Fenster zeichnen
+
+          --seed N  --workers N  --speed 0-5  --scale N  --visitors 0-3  --primary-only
+                                      Einstellungen nur für diesen Start überschreiben
+          --config                    Pfad der Einstellungsdatei ausgeben (legt sie bei Bedarf an)
+          --screenshot DATEI.png [--after SEK]
+                                      Prüfwerkzeug: Bildschirminhalt nach SEK Sekunden speichern, dann beenden
+        """;
+}

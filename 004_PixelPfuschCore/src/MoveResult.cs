@@ -1,0 +1,9 @@
+namespace PixelPfusch.Core;
+
+internal enum MoveResult
+{
+    Moving,
+    Arrived,
+    Failed,
+    Waiting,
+}

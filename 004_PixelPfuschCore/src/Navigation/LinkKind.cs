@@ -1,0 +1,3 @@
+namespace PixelPfusch.Core.Navigation;
+
+public enum LinkKind { Ladder, Rope, Scaffold }
