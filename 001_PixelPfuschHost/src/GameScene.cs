@@ -49,7 +49,7 @@ public sealed class GameScene
         if (_sim == null || simSeconds <= 0) return;
         double goal = _sim.Time + simSeconds;
         double give = goal + 600;
-        while (_sim.Time < goal || (_sim.Phase != RoundPhase.Intro && _sim.Time < give)) _sim.Step();
+        while (_sim.Time < goal || (_sim.Phase != RoundPhase.Building && _sim.Time < give)) _sim.Step();
     }
 
     /// <summary>Fixed-step update, capped so a slow frame cannot pile up steps.</summary>

@@ -11,7 +11,7 @@ public static class IconArt
     /// </summary>
     public static uint[] WorkerHead(int size)
     {
-        var s = WorkerSprites.Get(0, WorkerAnim.Idle, 0);
+        var s = WorkerSprites.Get(0, WorkerAnim.Idle, 0, CarryKind.None);
         // Sizes under 11 keep scale 1, making ox and oy negative; the bounds check below drops the
         // overflow.
         int scale = Math.Max(1, size / 11);

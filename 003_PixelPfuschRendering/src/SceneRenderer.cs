@@ -36,14 +36,14 @@ public sealed partial class SceneRenderer
         // ladders and specials, so each later kind covers the earlier ones where they overlap.
         foreach (var p in b.Parts) if (p.Kind is PartKind.Wall or PartKind.Window) DrawPanel(p, Dx(p, amp));
         foreach (var p in b.Parts) if (p.Kind == PartKind.Column) DrawColumn(p, Dx(p, amp));
-        foreach (var p in b.Parts) if (p.Kind is PartKind.Brace or PartKind.Lintel) DrawBrace(p, Dx(p, amp));
+        foreach (var p in b.Parts) if (p.Kind is PartKind.Brace or PartKind.Strut) DrawBrace(p, Dx(p, amp));
         // Foundations get no sway offset; they sit on the ground and stay put while the frame
         // above moves.
         foreach (var p in b.Parts) if (p.Kind == PartKind.Foundation) DrawFoundation(p);
         foreach (var p in b.Parts) if (p.Kind == PartKind.Floor) DrawFloor(p, Dx(p, amp));
         foreach (var p in b.Parts) if (p.Kind == PartKind.Ladder) DrawLadder(p, Dx(p, amp));
-        foreach (var p in b.Parts) if (p.Kind is PartKind.Tank or PartKind.Planter or PartKind.Fountain or PartKind.Pond or
-                                                     PartKind.Sign or PartKind.Flag)
+        foreach (var p in b.Parts) if (p.Kind is PartKind.Tank or PartKind.Garden or PartKind.Windmill or PartKind.Pool or
+                                                     PartKind.Sign or PartKind.Flag or PartKind.Ramp or PartKind.Slide)
             DrawSpecial(p, Dx(p, amp));
 
         // Visible installations
@@ -86,9 +86,9 @@ public sealed partial class SceneRenderer
         double r = _sim.MaxRatio;
         // Example: a ratio of 1.1 gives (1.1 - 0.85) * 4 = 1.0, one pixel; at 1.35 and above the
         // clamp holds it at 2.
-        double a = _sim.Phase == Core.RoundPhase.Collapsing ? 2.0 : Math.Clamp((r - 0.85) * 4.0, 0, 2);
+        double a = _sim.Phase == Core.RoundPhase.Collapse ? 2.0 : Math.Clamp((r - 0.85) * 4.0, 0, 2);
         // Jumps sway the frame while the jump lasts.
-        if (_sim.Phase == Core.RoundPhase.Jumping && _sim.JumpIntensity > 0)
+        if (_sim.Phase == Core.RoundPhase.FinaleCeremony && _sim.JumpIntensity > 0)
             a = Math.Max(a, Math.Min(2.0, _sim.JumpIntensity / 3.0));
         // The frequency is reset each frame so the fast hum only lasts while the shake is strong.
         _swayFreq = 3.1;
@@ -215,7 +215,7 @@ public sealed partial class SceneRenderer
         int x2 = SX(G.X(p.I2)) + dx, y2 = SY(G.Y(p.J2)) + 4;
         // A lintel whose two grid columns are the same is upright and gets its own post drawing
         // instead of a line.
-        if (p.Kind == PartKind.Lintel && p.I == p.I2)
+        if (p.Kind == PartKind.Strut && p.I == p.I2)
         {
             // A vertical lintel: an upright wooden post with a taped middle.
             int lx = x1 - 1;
@@ -227,7 +227,7 @@ public sealed partial class SceneRenderer
             Cracks(p, lx, y2, 2, y1 - y2);
             return;
         }
-        bool wood = p.Kind == PartKind.Lintel;
+        bool wood = p.Kind == PartKind.Strut;
         var c = wood ? Pal.Wood : Pal.Steel;
         var light = wood ? Pal.WoodLight : Pal.SteelLight;
         // thick diagonal-ish member (two parallel lines offset, for thickness)
@@ -448,7 +448,7 @@ public sealed partial class SceneRenderer
                 if (p.Variant % 2 == 0 && ((int)(_t * 2) % 4) == 0) _fb.Set(ex + ew - 1, ey + eh + 1, Pal.WaterLight);
                 break;
             }
-            case PartKind.Planter:
+            case PartKind.Garden:
             {
                 int px = x + 1, pw = 14;
                 _fb.FillRect(px - 1, by - 5, pw + 2, 6, Pal.Outline);
@@ -473,7 +473,7 @@ public sealed partial class SceneRenderer
                 }
                 break;
             }
-            case PartKind.Fountain:
+            case PartKind.Windmill:
             {
                 int cx = x + 8, top = by - 20;
                 _fb.FillRect(cx - 2, top, 5, by - top + 1, Pal.Outline);
@@ -495,7 +495,7 @@ public sealed partial class SceneRenderer
                 _fb.FillRect(cx - 1, top - 1, 3, 3, Pal.FlagRed); // the hub
                 break;
             }
-            case PartKind.Pond:
+            case PartKind.Pool:
             {
                 int px = x + 1, pw = w - 2, ph = 8;
                 int py = by - ph;
@@ -512,6 +512,37 @@ public sealed partial class SceneRenderer
                 _fb.Set(dx2 + 2, dy - 1, Pal.Duck); _fb.Set(dx2 + 3, dy - 1, Pal.DuckBeak);
                 _fb.VLine(px + pw - 3, py - 4, py + 2, Pal.SteelLight);
                 _fb.VLine(px + pw - 1, py - 4, py + 2, Pal.SteelLight);
+                break;
+            }
+            case PartKind.Ramp:
+            {
+                // A wooden wedge rising to the right across the bay, with a plank edge on top.
+                int rw = w - 2, rh = 9;
+                for (int xx = 0; xx < rw; xx++)
+                {
+                    int top = by - 1 - xx * rh / rw;
+                    _fb.VLine(x + 1 + xx, top, by, xx % 4 == 0 ? Pal.WoodDark : Pal.Wood);
+                    _fb.Set(x + 1 + xx, top - 1, Pal.Outline);
+                    _fb.Set(x + 1 + xx, top, Pal.WoodLight);
+                }
+                _fb.VLine(x + rw, by - rh - 1, by, Pal.Outline);
+                break;
+            }
+            case PartKind.Slide:
+            {
+                // A little slide: a ladder on the left, the red chute curving down to the right.
+                int top = by - 14;
+                _fb.VLine(x + 2, top, by, Pal.SteelDark);
+                _fb.VLine(x + 5, top, by, Pal.SteelDark);
+                for (int yy = top + 2; yy < by; yy += 3) _fb.HLine(x + 2, x + 5, yy, Pal.SteelLight);
+                _fb.FillRect(x + 2, top - 1, 5, 2, Pal.Outline);
+                for (int xx = 0; xx < 9; xx++)
+                {
+                    int cy = top + xx * xx * 13 / 81;
+                    _fb.Set(x + 6 + xx, cy - 1, Pal.Outline);
+                    _fb.Set(x + 6 + xx, cy, Pal.FlagRed);
+                    _fb.Set(x + 6 + xx, cy + 1, Pal.Outline);
+                }
                 break;
             }
             case PartKind.Sign:
@@ -651,21 +682,21 @@ public sealed partial class SceneRenderer
         SpriteCanvas c;
         switch (shape)
         {
-            case DebrisShape.Pipe:
+            case DebrisShape.Beam:
                 // a length of pipe
                 c = new SpriteCanvas(22, 4);
                 c.Rect(0, 1, 22, 2, variant % 2 == 0 ? Pal.Primer : Pal.Steel);
                 c.Rect(0, 1, 22, 1, variant % 2 == 0 ? Pal.PrimerLight : Pal.SteelLight);
                 c.Set(21, 0, Pal.Primer);
                 break;
-            case DebrisShape.Slab:
+            case DebrisShape.Foundation:
                 c = new SpriteCanvas(16, 5);
                 c.Rect(0, 1, 16, 3, Pal.Concrete);
                 c.Rect(0, 1, 16, 1, Pal.ConcreteLight);
                 c.Set(5, 2, Pal.ConcreteDark); c.Set(12, 3, Pal.ConcreteDark);
                 c.Set(15, 0, Pal.SteelDark); // rebar stub
                 break;
-            case DebrisShape.BrickPile:
+            case DebrisShape.Panel:
                 c = new SpriteCanvas(12, 16);
                 c.Rect(1, 1, 10, 14, Pal.Brick);
                 for (int y = 3; y < 15; y += 3) c.Rect(1, y, 10, 1, Pal.Mortar);
@@ -679,7 +710,7 @@ public sealed partial class SceneRenderer
                 c.Rect(4, 4, 4, 5, Pal.Glass);
                 c.Set(5, 5, Pal.GlassLight);
                 break;
-            case DebrisShape.PillarBit:
+            case DebrisShape.Ladder:
                 c = new SpriteCanvas(18, 7);
                 c.Rect(0, 1, 18, 1, Pal.Wood); c.Rect(0, 5, 18, 1, Pal.Wood);
                 for (int x = 1; x < 18; x += 4) c.Rect(x, 2, 1, 3, Pal.WoodDark);
@@ -691,37 +722,37 @@ public sealed partial class SceneRenderer
                 c.Rect(1, 4, 11, 1, Pal.TankBlueDark);
                 c.Rect(1, 9, 11, 1, Pal.TankBlueDark);
                 break;
-            case DebrisShape.PlantBox:
+            case DebrisShape.Garden:
                 c = new SpriteCanvas(14, 8);
                 c.Rect(0, 4, 14, 4, Pal.Wood);
                 c.Rect(1, 1, 3, 3, Pal.Leaf); c.Rect(6, 0, 3, 4, Pal.LeafDark); c.Set(7, 1, Pal.FlowerRed);
                 c.Rect(10, 2, 3, 2, Pal.Leaf);
                 break;
-            case DebrisShape.Scaffold:
+            case DebrisShape.Windmill:
                 c = new SpriteCanvas(9, 20);
                 c.Rect(3, 3, 3, 17, Pal.Plaster);
                 c.Rect(0, 0, 9, 1, Pal.WoodDark); c.Rect(4, 0, 1, 6, Pal.WoodDark);
                 c.Rect(3, 2, 3, 3, Pal.FlagRed);
                 break;
-            case DebrisShape.PondRing:
+            case DebrisShape.Pool:
                 c = new SpriteCanvas(30, 8);
                 c.Rect(0, 0, 30, 8, Pal.White);
                 c.Rect(1, 1, 28, 5, Pal.WaterDark);
                 c.Rect(10, 0, 3, 2, Pal.Duck);
                 break;
-            case DebrisShape.SignSheet:
+            case DebrisShape.Sign:
                 c = new SpriteCanvas(13, 8);
                 c.Rect(0, 0, 13, 7, Pal.SignYellow);
                 c.Rect(2, 3, 9, 1, Pal.HazardBlack);
                 c.Rect(6, 7, 1, 1, Pal.WoodDark);
                 break;
-            case DebrisShape.FlagPole:
+            case DebrisShape.Flag:
                 c = new SpriteCanvas(8, 20);
                 c.Rect(0, 0, 1, 20, Pal.SteelLight);
                 c.Rect(1, 0, 6, 4, Pal.FlagRed);
                 c.Rect(1, 2, 6, 1, Pal.FlagWhite);
                 break;
-            case DebrisShape.CeilingSlab:
+            case DebrisShape.Floor:
                 // a floor slab: wide, flat, seen edge-on
                 c = new SpriteCanvas(13, 6);
                 c.Rect(0, 0, 13, 6, Pal.Concrete);
@@ -770,7 +801,7 @@ public sealed partial class SceneRenderer
         int x = SX(d.X), y = SY(d.Y);
         if (d.IsShard)
         {
-            uint c = d.Variant % 4 switch { 0 => Pal.ConcreteDark, 1 => Pal.Brick, 2 => Pal.Glass, _ => Pal.SteelDark };
+            uint c = (d.Variant % 4) switch { 0 => Pal.ConcreteDark, 1 => Pal.Brick, 2 => Pal.Glass, _ => Pal.SteelDark };
             _fb.Set(x, y, c);
             if (d.Variant % 3 == 0) _fb.Set(x + 1, y, c);
             return;
@@ -815,10 +846,10 @@ public sealed partial class SceneRenderer
         int f = (int)(w.AnimTime * WorkerSprites.FramesPerSecond(anim));
         // Every four units climbed moves one frame, so the hands move with the climb and freeze
         // when the worker stops.
-        if (anim == WorkerAnim.Ladder && w.OnLadder) f = (int)(w.Y / 4); // on a ladder the frame follows the climb
+        if (anim == WorkerAnim.Climb && w.OnLadder) f = (int)(w.Y / 4); // on a ladder the frame follows the climb
         var carry = w.Carry;
         // These poses have their own hands, so a carried item is hidden while they play.
-        if (anim is WorkerAnim.Twist or WorkerAnim.SmashWall or WorkerAnim.SmashFloor or WorkerAnim.LiftPillar or WorkerAnim.TapePillar or WorkerAnim.CarryWaterUp or WorkerAnim.CarryUp or WorkerAnim.HammerPillar or WorkerAnim.TowThrow or WorkerAnim.Trapped or WorkerAnim.Cheer or WorkerAnim.Jetpack or WorkerAnim.Falling) carry = CarryKind.None;
+        if (anim is WorkerAnim.Cheer or WorkerAnim.Tumble) carry = CarryKind.None;
         // Walking with a load switches to the carry walk.
         if (anim == WorkerAnim.Walk && carry != CarryKind.None) anim = WorkerAnim.Carry;
 
@@ -826,7 +857,7 @@ public sealed partial class SceneRenderer
         // A worker standing on an upper floor sways with it.
         int lvlDx = w.Level > 0 && !w.Airborne ? DxLevel(w.Level, amp) : 0;
         int x = SX(w.X) + lvlDx, y = SY(w.Y + w.JumpOffset);
-        bool mirror = w.Facing < 0 && anim != WorkerAnim.Ladder; // ladder poses face the camera
+        bool mirror = w.Facing < 0 && anim != WorkerAnim.Climb; // ladder poses face the camera
         _fb.Draw(sprite, x, y, mirror);
         if (anim == WorkerAnim.Cheer)
         {
@@ -838,7 +869,7 @@ public sealed partial class SceneRenderer
                 _fb.Set(sx, sy, Pal.Star); _fb.Set(sx - 1, sy, Pal.Star); _fb.Set(sx + 1, sy, Pal.Star); _fb.Set(sx, sy - 1, Pal.Star); _fb.Set(sx, sy + 1, Pal.Star);
             }
         }
-        if (w.Carry == CarryKind.WaterPipe && anim == WorkerAnim.Carry)
+        if (w.Carry == CarryKind.Debris && anim == WorkerAnim.Carry)
         {
             var bundle = w.CarriedDebris;
             if (bundle is { Count: > 1 })
@@ -874,12 +905,12 @@ public sealed partial class SceneRenderer
                 _fb.Set(x, by - 4, Pal.HazardBlack);
                 _fb.Set(x, by - 2, Pal.HazardBlack);
                 break;
-            case Emote.Cash:
+            case Emote.Curse:
                 _fb.Set(x - 2, by - 5, Pal.FlagRed); _fb.Set(x - 2, by - 3, Pal.FlagRed); _fb.Set(x - 1, by - 4, Pal.FlagRed);
                 _fb.Set(x + 1, by - 6, Pal.HazardBlack); _fb.Set(x + 2, by - 5, Pal.HazardBlack); _fb.Set(x + 1, by - 4, Pal.HazardBlack); _fb.Set(x + 2, by - 3, Pal.HazardBlack);
                 _fb.Set(x, by - 2, Pal.SignYellow);
                 break;
-            case Emote.Music:
+            case Emote.Note:
                 _fb.VLine(x + 1, by - 6, by - 3, Pal.HazardBlack);
                 _fb.FillRect(x - 1, by - 3, 2, 2, Pal.HazardBlack);
                 _fb.Set(x + 2, by - 6, Pal.HazardBlack);
@@ -890,18 +921,18 @@ public sealed partial class SceneRenderer
                 _fb.HLine(x - 1, x + 1, by - 3, Pal.FlagRed);
                 _fb.Set(x, by - 2, Pal.FlagRed);
                 break;
-            case Emote.Water:
+            case Emote.Sweat:
                 _fb.Set(x, by - 6, Pal.Water);
                 _fb.HLine(x - 1, x + 1, by - 5, Pal.Water);
                 _fb.HLine(x - 1, x + 1, by - 4, Pal.Water);
                 _fb.Set(x, by - 3, Pal.WaterDark);
                 break;
-            case Emote.Construction:
+            case Emote.Idea:
                 _fb.FillRect(x - 1, by - 6, 3, 3, Pal.SignYellow);
                 _fb.Set(x, by - 3, Pal.SteelDark);
                 _fb.Set(x, by - 2, Pal.SteelDark);
                 break;
-            case Emote.Ears:
+            case Emote.Zzz:
                 _fb.HLine(x - 2, x, by - 6, Pal.HazardBlack);
                 _fb.Set(x - 1, by - 5, Pal.HazardBlack);
                 _fb.HLine(x - 2, x, by - 4, Pal.HazardBlack);
@@ -933,7 +964,7 @@ public sealed partial class SceneRenderer
             {
                 case VisitorKind.Meteor: DrawMeteor(v); break;
                 case VisitorKind.Ufo: DrawUfo(v); break;
-                case VisitorKind.MusicianBand: DrawBand(v); break;
+                case VisitorKind.Band: DrawBand(v); break;
                 default: DrawVehicle(v); break;
             }
     }
@@ -945,20 +976,20 @@ public sealed partial class SceneRenderer
         int cell = ((int)Math.Floor(v.X / 3) % 4 + 4) % 4;
         // Moving vehicles bounce one pixel on about a third of time steps; the id keeps them out
         // of step.
-        int bump = v.Stage != VisitorStage.Stopped && ((int)(v.Age * 7) + v.Id) % 3 == 0 ? 1 : 0;
+        int bump = v.Stage != VisitorStage.Act && ((int)(v.Age * 7) + v.Id) % 3 == 0 ? 1 : 0;
         Sprite s;
         switch (v.Kind)
         {
-            case VisitorKind.SupplyTruck:
+            case VisitorKind.Truck:
                 s = VisitorSprites.Truck(v.Dir, v.Variant, cell);
                 break;
-            case VisitorKind.CementMixer:
+            case VisitorKind.Mixer:
                 s = VisitorSprites.Mixer(v.Dir, v.Variant, (int)(v.Age * 5));
                 break;
             default: // tanks: roll in, fire, roll away
                 int cannon = 0;
                 // The barrel rises only after the tank has stood for 0.6 seconds.
-                if (v.Stage == VisitorStage.Stopped && v.Timer > 0.6)
+                if (v.Stage == VisitorStage.Act && v.Timer > 0.6)
                     cannon = 1; // raising the barrel
                 // A shot shows a muzzle flash for its first 0.15 seconds, then the lowered-recoil
                 // pose until 2.8 seconds.

@@ -61,7 +61,7 @@ public static class WorkerSprites
             mustache, glasses);
 
     /// <summary>
-    /// Every animation not listed, Celebrate included, has one frame. Compose's switch reads f only
+    /// Every animation not listed, Jump included, has one frame. Compose's switch reads f only
     /// within 0..FrameCount-1, so a new multi-frame animation needs both this table and its pose to
     /// agree.
     /// </summary>
@@ -69,10 +69,10 @@ public static class WorkerSprites
     {
         WorkerAnim.Walk or WorkerAnim.Carry or WorkerAnim.Flee => 4,
         WorkerAnim.Tumble => 4,
-        WorkerAnim.Idle or WorkerAnim.Scratch or WorkerAnim.Coffee or WorkerAnim.LookAround
-            or WorkerAnim.PickUp or WorkerAnim.Hammer or WorkerAnim.Climb or WorkerAnim.Stumble
-            or WorkerAnim.Angry or WorkerAnim.Laugh or WorkerAnim.Happy or WorkerAnim.Dazed
-            or WorkerAnim.Flag or WorkerAnim.Wait => 2,
+        WorkerAnim.Idle or WorkerAnim.IdleScratch or WorkerAnim.IdleCoffee or WorkerAnim.IdleLook
+            or WorkerAnim.Pick or WorkerAnim.Hammer or WorkerAnim.Climb or WorkerAnim.Stumble
+            or WorkerAnim.Angry or WorkerAnim.Laugh or WorkerAnim.Cheer or WorkerAnim.Dazed
+            or WorkerAnim.PlantFlag or WorkerAnim.Wait => 2,
         _ => 1,
     };
 
@@ -86,10 +86,10 @@ public static class WorkerSprites
         WorkerAnim.Flee => 11,
         WorkerAnim.Tumble => 10,
         WorkerAnim.Hammer => 4, WorkerAnim.Climb => 5, WorkerAnim.Stumble => 8,
-        WorkerAnim.Angry => 7, WorkerAnim.Laugh => 6, WorkerAnim.Happy => 5,
+        WorkerAnim.Angry => 7, WorkerAnim.Laugh => 6, WorkerAnim.Cheer => 5,
         WorkerAnim.Idle => 0.6, WorkerAnim.Wait => 1.5, WorkerAnim.Dazed => 2,
-        WorkerAnim.LookAround => 0.8, WorkerAnim.Coffee => 0.7,
-        WorkerAnim.Scratch => 4, WorkerAnim.Flag => 2, WorkerAnim.PickUp => 3,
+        WorkerAnim.IdleLook => 0.8, WorkerAnim.IdleCoffee => 0.7,
+        WorkerAnim.IdleScratch => 4, WorkerAnim.PlantFlag => 2, WorkerAnim.Pick => 3,
         _ => 4,
     };
 
@@ -140,25 +140,25 @@ public static class WorkerSprites
                     tapFoot: anim == WorkerAnim.Wait && f == 1);
                 break;
 
-            case WorkerAnim.Scratch:
+            case WorkerAnim.IdleScratch:
                 Scratch(c, k, f);
                 break;
-            case WorkerAnim.Coffee:
+            case WorkerAnim.IdleCoffee:
                 Coffee(c, k, f);
                 break;
 
-            case WorkerAnim.LookAround:
+            case WorkerAnim.IdleLook:
                 // Looks left on frame 0 and right on frame 1 by shifting both eyes one pixel.
                 Front(c, k, FrontMood.Neutral, false, f, lookSide: f == 0 ? -1 : 1);
                 break;
 
-            case WorkerAnim.PickUp:
+            case WorkerAnim.Pick:
                 Pick(c, k, f, carry);
                 break;
             case WorkerAnim.Hammer:
                 Hammer(c, k, f, flag: false);
                 break;
-            case WorkerAnim.Flag:
+            case WorkerAnim.PlantFlag:
                 Hammer(c, k, f, flag: true);
                 break;
             case WorkerAnim.Climb:
@@ -174,11 +174,11 @@ public static class WorkerSprites
             case WorkerAnim.Laugh:
                 Front(c, k, FrontMood.Laugh, false, f, lookSide: 0);
                 break;
-            case WorkerAnim.Happy:
+            case WorkerAnim.Cheer:
                 Front(c, k, FrontMood.Happy, armsUp: true, f, lookSide: 0);
                 break;
-            case WorkerAnim.Celebrate:
-                // Frame is forced to 0: Celebrate is single-frame, and the raised-arm sway would
+            case WorkerAnim.Jump:
+                // Frame is forced to 0: Jump is single-frame, and the raised-arm sway would
                 // otherwise read f.
                 Front(c, k, FrontMood.Happy, armsUp: true, 0, lookSide: 0, tucked: true);
                 break;
@@ -373,7 +373,7 @@ public static class WorkerSprites
                 c.Set(3 + dx, 10 + dy, Pal.Rivet); c.Set(16 + dx, 10 + dy, Pal.Rivet);
                 break;
 
-            case CarryKind.Brick:
+            case CarryKind.Panel:
                 // A stack of bricks with mortar lines.
                 c.Rect(12 + dx, 8 + dy, 7, 9, Pal.Brick);
                 // Mortar every second row across the nine rows: 0, 2, 4, 6, 8.
@@ -382,7 +382,7 @@ public static class WorkerSprites
                 c.Set(16 + dx, 13 + dy, Pal.Mortar);
                 break;
 
-            case CarryKind.Plank:
+            case CarryKind.Ladder:
                 // A long plank across the body, two pixels thick, with grain.
                 c.Line(0 + dx, 13 + dy, 19 + dx, 7 + dy, Pal.Wood, 1);
                 c.Line(0 + dx, 15 + dy, 19 + dx, 9 + dy, Pal.Wood, 1); // thickness
@@ -398,11 +398,11 @@ public static class WorkerSprites
                 c.Line(18 + dx, 9 + dy, 12 + dx, 15 + dy, Pal.WoodDark, 1);
                 break;
 
-            case CarryKind.Cement:
+            case CarryKind.Debris:
                 // A bag of cement with its tie.
                 c.Rect(12 + dx, 10 + dy, 6, 5, Pal.ConcreteDark);
                 c.Rect(13 + dx, 10 + dy, 4, 2, Pal.Concrete);
-                // Only Brick, Plank and Crate-like kinds have cases; an unlisted kind draws
+                // Only Panel, Ladder and Crate-like kinds have cases; an unlisted kind draws
                 // nothing.
                 c.Set(17 + dx, 9 + dy, Pal.Brick); // the tie
                 c.Set(12 + dx, 9 + dy, Pal.Primer);
@@ -538,10 +538,10 @@ public static class WorkerSprites
         c.Set(hx - 3, 6, k.HelmetShade); c.Set(hx + 3, 6, k.HelmetShade);
         c.Set(hx, 4, Pal.White);
         // What's carried rides on the back: long loads upright, the rest as a block.
-        if (carry == CarryKind.Beam || carry == CarryKind.Plank)
+        if (carry == CarryKind.Beam || carry == CarryKind.Ladder)
             c.Rect(hx - 1, 12, 2, 10, Pal.Primer);
         else if (carry != CarryKind.None)
-            c.Rect(hx - 2, 12, 5, 4, carry == CarryKind.Brick ? Pal.Brick : Pal.Wood);
+            c.Rect(hx - 2, 12, 5, 4, carry == CarryKind.Panel ? Pal.Brick : Pal.Wood);
     }
 
     // Stumbling back — body thrown back, mouth open, arms flung out, one foot

@@ -1626,7 +1626,7 @@ public sealed class Simulation
         if (w.X < 4) { w.X = 4; w.Vx = Math.Abs(w.Vx) * 0.5; }
         if (w.X > Grid.WorldWidth - 4) { w.X = Grid.WorldWidth - 4; w.Vx = -Math.Abs(w.Vx) * 0.5; }
 
-        SetAnim(w, w.FallStartY - w.Y > 10 || w.Vy > 30 ? WA.Flail : WA.Fall);
+        SetAnim(w, w.FallStartY - w.Y > 10 || w.Vy > 30 ? WA.Tumble : WA.Stumble);
 
         if (w.Vy >= 0) return;
         // All level heights crossed in this step are checked from the top down, so a fast fall
@@ -1695,7 +1695,7 @@ public sealed class Simulation
     MoveResult MoveTo(Worker w, int level, double x, WorkerAnim walkAnim, double speed)
     {
         // A new goal throws away the old path, except while climbing: the climb is finished first.
-        if (w.Goal == null || w.Goal.Value.level != level || Math.Abs(w.Goal.Value.x - x) > 0.01)
+        if (w.Goal == null || w.Goal.Value.I != level || Math.Abs(w.Goal.Value.X - x) > 0.01)
         {
             w.Goal = (level, x);
             if (w.Climbing == null) w.Path = null;
@@ -1857,7 +1857,7 @@ public sealed class Simulation
             w.Timer -= Dt;
             if (w.ReactAnim == WA.Walk && w.Goal != null)
             {
-                if (MoveTo(w, w.Goal.Value.level, w.Goal.Value.x, WA.Walk, WalkSpeed * 0.7) is MoveResult.Moving) return;
+                if (MoveTo(w, w.Goal.Value.I, w.Goal.Value.X, WA.Walk, WalkSpeed * 0.7) is MoveResult.Moving) return;
                 w.Timer = 0;
                 return;
             }
@@ -1935,7 +1935,7 @@ public sealed class Simulation
                 break;
 
             case JobStep.Working:
-                SetAnim(w, WA.Sweep);
+                SetAnim(w, WA.Hammer);
                 double before = w.Timer;
                 w.Timer -= Dt;
                 // A spark burst appears every half second of work, whenever the doubled timer
@@ -2095,7 +2095,7 @@ public sealed class Simulation
                 // times the intensity plus 3, capped at 8 px.
                 if (w.JumpPhase >= 1) w.JumpPhase -= 1;
                 w.JumpOffset = Math.Sin(Math.PI * w.JumpPhase) * Math.Min(8, 3 + JumpIntensity);
-                SetAnim(w, w.JumpOffset > 1.5 ? WA.Dab : WA.Jump);
+                SetAnim(w, w.JumpOffset > 1.5 ? WA.Jump : WA.Cheer);
                 if (w.JumpPhase < Dt / period * 1.5)
                     Particles.Burst(ParticleKind.Dust, w.X, w.Y + 1, 2, 10, 0.5, Rng, 3);
             }

@@ -51,7 +51,7 @@ public sealed class Rng
     /// Negative weights count as zero. When all weights are zero or negative, the first item is
     /// returned; an empty list throws.
     /// </summary>
-    public T Weighted<T>(IReadOnlyList<(T item, double weight)> items)
+    public T Weighted<T>(params IReadOnlyList<(T item, double weight)> items)
     {
         double total = 0;
         foreach (var (_, w) in items) total += Math.Max(0, w);

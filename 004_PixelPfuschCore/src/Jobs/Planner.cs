@@ -113,7 +113,7 @@ public sealed class Planner
             // A top-level span counts only if it is at least 32 wide and reachable from the
             // ground; spans are indexed by position, so the index k is used as the span id in the
             // reach set.
-            bool usable = Enumerable.Range(0, spans.Count).Any(k => spans[k].b - spans[k].a >= 32 && reach.Contains((G.MaxLevel, k)));
+            bool usable = Enumerable.Range(0, spans.Count).Any(k => spans[k].x1 - spans[k].x0 >= 32 && reach.Contains((G.MaxLevel, k)));
             if (!usable && !PendingPrefix("roof"))
                 PlanRoofWidening();
             // After 90 s at the top level the finale starts even without a usable span, so a gap
@@ -176,7 +176,7 @@ public sealed class Planner
         if (_s.Phase is not (RoundPhase.Building or RoundPhase.Cleanup or RoundPhase.Sign)) return null;
         // A worker carrying material only sees jobs for that same material, so it never drops what
         // it holds. Only the ten best jobs by priority are tried; ties go to the older, lower Id.
-        foreach (var j in _jobs.Where(j => j.Open && j.NotBefore <= _s.Time && (w.Carry == Material.None || j.Material == w.Carry))
+        foreach (var j in _jobs.Where(j => j.Open && j.NotBefore <= _s.Time && (w.Carry == CarryKind.None || j.Material == w.Carry))
                                .OrderByDescending(j => j.Priority).ThenBy(j => j.Id).Take(10).ToList())
         {
             if (!StillValid(j, false)) continue;
@@ -184,7 +184,7 @@ public sealed class Planner
             // the loads may change.
             if (!PassesPrecheck(j)) { Defer(j, 6); continue; }
             // Material holen muss erreichbar sein, sonst liegt es bis ans Spielende da
-            bool getMat = j.Material != Material.None && w.Carry != j.Material;
+            bool getMat = j.Material != CarryKind.None && w.Carry != j.Material;
             // When material must be fetched first, the work spot is searched from the depot on the
             // ground, not from the worker.
             int fromLv = getMat ? 0 : w.Level;

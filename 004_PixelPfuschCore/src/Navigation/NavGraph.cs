@@ -59,7 +59,7 @@ public sealed class NavGraph
     public Dictionary<int, ClimbLink> LadderLinksByPart() =>
         _links.Where(link => link.Ladder != null).ToDictionary(link => link.Ladder!.Id, link => link);
 
-    public List<(double A, double B)> Spans(int level)
+    public List<(double x0, double x1)> Spans(int level)
     {
         if (!_spans.TryGetValue(level, out var s))
         {
@@ -78,7 +78,7 @@ public sealed class NavGraph
         {
             // 0.75m of slack: ladders stand centred on the hatch, whose platform
             // may end just short of it.
-            if (x >= spans[i].A - 0.75 && x <= spans[i].B + 0.75)
+            if (x >= spans[i].x0 - 0.75 && x <= spans[i].x1 + 0.75)
             {
                 return i;
             }

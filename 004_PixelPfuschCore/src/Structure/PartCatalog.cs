@@ -13,19 +13,19 @@ public static class PartCatalog
     /// Members are the parts that join two grid nodes and carry load along themselves; the solver
     /// builds its graph from these kinds only.
     /// </summary>
-    public static bool IsMember(PartKind k)
+    public static bool IsMember(this PartKind k)
         => k is PartKind.Column or PartKind.Floor or PartKind.Brace or PartKind.Strut;
     /// <summary>
     /// Fixtures rest on the floor below them and add weight, but they never carry load to other
     /// parts.
     /// </summary>
-    public static bool IsFixture(PartKind k)
+    public static bool IsFixture(this PartKind k)
         => k is PartKind.Wall or PartKind.Window or PartKind.Ladder or PartKind.Tank
             or PartKind.Garden or PartKind.Windmill or PartKind.Pool
-            or PartKind.Sign or PartKind.Flag;
+            or PartKind.Sign or PartKind.Flag or PartKind.Ramp or PartKind.Slide;
 
     /// <summary>Mass of the part.</summary>
-    public static double Weight(PartKind k) => k switch
+    public static double Weight(this PartKind k) => k switch
     {
         PartKind.Column => 4,
         PartKind.Floor => 6,
@@ -40,6 +40,8 @@ public static class PartCatalog
         PartKind.Pool => 52,
         PartKind.Sign => 2,
         PartKind.Flag => 1,
+        PartKind.Ramp => 12,
+        PartKind.Slide => 16,
         _ => 0,
     };
 
