@@ -118,14 +118,14 @@ internal sealed class SdlSaver : IDisposable
         // window.
         SDL_SetHint((Utf8String)SDL_HINT_VIDEO_MAC_FULLSCREEN_SPACES, "0"); // eigener randloser Vollbildschirm je Monitor
         SDL_SetHint((Utf8String)SDL_HINT_VIDEO_ALLOW_SCREENSAVER, "1");
-        if (_options.Mode == SaverMode.WindowId)
+        if (_options.Mode == SaverMode.Embedded)
         {
             SDL_SetHint((Utf8String)SDL_HINT_VIDEO_DRIVER, "x11");
             // Input is not read from the external window, so mouse and keyboard stay with this
             // process.
             SDL_SetHint((Utf8String)SDL_HINT_VIDEO_X11_EXTERNAL_WINDOW_INPUT, "0"); // unsere Maus/Tastatur bleiben unsere
         }
-        if (!SDL_Init(SDL_INIT_VIDEO))
+        if (!SDL_Init(SDL_InitFlags.SDL_INIT_VIDEO))
             throw new InvalidOperationException("SDL_Init: " + SDL_GetError());
         _sdlUp = true;
     }
@@ -134,7 +134,7 @@ internal sealed class SdlSaver : IDisposable
     {
         switch (_options.Mode)
         {
-            case SaverMode.WindowId:
+            case SaverMode.Embedded:
                 // Without an explicit id the X11 root window is used; zero means no display could
                 // be opened.
                 var xid = _options.WindowId != 0 ? _options.WindowId : X11.RootWindow();
@@ -147,8 +147,8 @@ internal sealed class SdlSaver : IDisposable
                 Add(ext, $"x11:0x{xid:x}", primary: true, _baseSeed);
                 break;
 
-            case SaverMode.Window:
-                var win = SDL_CreateWindow("PixelPfusch", 1280, 720, SDL_WINDOW_RESIZABLE | SDL_WINDOW_HIGH_PIXEL_DENSITY);
+            case SaverMode.Windowed:
+                var win = SDL_CreateWindow("PixelPfusch", 1280, 720, SDL_WindowFlags.SDL_WINDOW_RESIZABLE | SDL_WindowFlags.SDL_WINDOW_HIGH_PIXEL_DENSITY);
                 if (win == null) throw new InvalidOperationException("SDL_CreateWindow: " + SDL_GetError());
                 Add(win, "window", primary: true, _baseSeed);
                 break;
@@ -208,7 +208,7 @@ internal sealed class SdlSaver : IDisposable
     {
         // On renderer failure the window is destroyed here because it is not yet in _screens and
         // DisposeScreens would not free it.
-        var r = SDL_CreateRenderer(window, (Utf8String?)null);
+        var r = SDL_CreateRenderer(window, (byte*)null);
         if (r == null)
         {
             SDL_DestroyWindow(window);
@@ -253,10 +253,10 @@ internal sealed class SdlSaver : IDisposable
         s.Site = new SaverSite(s.Name, artW, artH, workers, s.Seed, active, _settings, _visitorRate, _sky);
         s.Compositor = new ArtCompositor(artW, artH);
         if (s.Texture != null) SDL_DestroyTexture(s.Texture);
-        s.Texture = SDL_CreateTexture(s.Renderer, SDL_PixelFormat.ARGB8888, SDL_TextureAccess.Streaming, artW, artH);
+        s.Texture = SDL_CreateTexture(s.Renderer, SDL_PixelFormat.SDL_PIXELFORMAT_ARGB8888, SDL_TextureAccess.SDL_TEXTUREACCESS_STREAMING, artW, artH);
         if (s.Texture == null)
             throw new InvalidOperationException($"SDL_CreateTexture {artW}x{artH}: " + SDL_GetError());
-        SDL_SetTextureScaleMode(s.Texture, SDL_ScaleMode.Nearest); // ganzzahlig hochskaliert, scharfe Pixel
+        SDL_SetTextureScaleMode(s.Texture, SDL_ScaleMode.SDL_SCALEMODE_NEAREST); // ganzzahlig hochskaliert, scharfe Pixel
         AppLog.Info($"screensaver {s.Name}: {w}x{h} px, displayScale={dispScale:0.##} scale={scale} art={artW}x{artH} active={active}");
     }
 
@@ -307,7 +307,7 @@ internal sealed class SdlSaver : IDisposable
     {
         var read = SDL_RenderReadPixels(s.Renderer, null);
         if (read == null) { AppLog.Info("screenshot failed: " + SDL_GetError()); return; }
-        var surf = SDL_ConvertSurface(read, SDL_PixelFormat.ARGB8888);
+        var surf = SDL_ConvertSurface(read, SDL_PixelFormat.SDL_PIXELFORMAT_ARGB8888);
         SDL_DestroySurface(read);
         if (surf == null) { AppLog.Info("screenshot convert failed: " + SDL_GetError()); return; }
         int w = surf->w, h = surf->h, pitch = surf->pitch;
@@ -336,53 +336,53 @@ internal sealed class SdlSaver : IDisposable
             bool grace = _sky.Elapsed < InputGraceSeconds;
             switch (type)
             {
-                case SDL_EventType.Quit:
+                case SDL_EventType.SDL_EVENT_QUIT:
                     Exit("quit");
                     return;
 
-                case SDL_EventType.WindowCloseRequested:
-                case SDL_EventType.WindowDestroyed:
+                case SDL_EventType.SDL_EVENT_WINDOW_CLOSE_REQUESTED:
+                case SDL_EventType.SDL_EVENT_WINDOW_DESTROYED:
                     Exit("window closed");
                     return;
 
-                case SDL_EventType.WindowExposed:
+                case SDL_EventType.SDL_EVENT_WINDOW_EXPOSED:
                     if (Find(e.window.windowID) is { } exposed) exposed.NeedPresent = true;
                     break;
 
-                case SDL_EventType.WindowResized:
-                case SDL_EventType.WindowPixelSizeChanged:
-                case SDL_EventType.WindowDisplayScaleChanged:
+                case SDL_EventType.SDL_EVENT_WINDOW_RESIZED:
+                case SDL_EventType.SDL_EVENT_WINDOW_PIXEL_SIZE_CHANGED:
+                case SDL_EventType.SDL_EVENT_WINDOW_DISPLAY_SCALE_CHANGED:
                     if (Find(e.window.windowID) is { } resized) resized.CheckSize = true;
                     break;
 
-                case SDL_EventType.DisplayAdded:
-                case SDL_EventType.DisplayRemoved:
-                case SDL_EventType.DisplayMoved:
-                case SDL_EventType.DisplayCurrentModeChanged:
+                case SDL_EventType.SDL_EVENT_DISPLAY_ADDED:
+                case SDL_EventType.SDL_EVENT_DISPLAY_REMOVED:
+                case SDL_EventType.SDL_EVENT_DISPLAY_MOVED:
+                case SDL_EventType.SDL_EVENT_DISPLAY_CURRENT_MODE_CHANGED:
                     // Display changes during the grace period are ignored because creating the
                     // fullscreen windows can trigger them.
                     if (FullScreen && !grace) _rebuildAll = true; // zeitverzögert, siehe Run()
                     break;
 
-                case SDL_EventType.KeyDown:
+                case SDL_EventType.SDL_EVENT_KEY_DOWN:
                     // In fullscreen any key ends the saver, even during the grace period.
                     if (FullScreen) { Exit("key"); return; }
                     var key = e.key.key;
-                    if (_options.Mode == SaverMode.Window && key is SDL.SDL_Keycode.Escape or SDL.SDL_Keycode.Q)
+                    if (_options.Mode == SaverMode.Windowed && key is SDL.SDL_Keycode.SDLK_ESCAPE or SDL.SDL_Keycode.SDLK_Q)
                     {
                         Exit("key");
                         return;
                     }
                     break;
 
-                case SDL_EventType.MouseButtonDown:
-                case SDL_EventType.MouseWheel:
-                case SDL_EventType.FingerDown:
-                case SDL_EventType.PenDown:
+                case SDL_EventType.SDL_EVENT_MOUSE_BUTTON_DOWN:
+                case SDL_EventType.SDL_EVENT_MOUSE_WHEEL:
+                case SDL_EventType.SDL_EVENT_FINGER_DOWN:
+                case SDL_EventType.SDL_EVENT_PEN_DOWN:
                     if (FullScreen && !grace) { Exit(e.Type.ToString()); return; }
                     break;
 
-                case SDL_EventType.MouseMotion:
+                case SDL_EventType.SDL_EVENT_MOUSE_MOTION:
                     if (FullScreen)
                     {
                         if (grace)
@@ -406,7 +406,7 @@ internal sealed class SdlSaver : IDisposable
                     }
                     break;
 
-                case SDL_EventType.WindowFocusLost:
+                case SDL_EventType.SDL_EVENT_WINDOW_FOCUS_LOST:
                     if (FullScreen && !grace) _focusLostAt = _sky.Elapsed;
                     break;
             }
