@@ -28,6 +28,43 @@ public class RenderingTests
     }
 
     [Fact]
+    public void HitBoxesCoverTheDrawnWorkersAndPokeThem()
+    {
+        var sim = new Simulation(new SimConfig { Seed = 4 }, 640, 300);
+        for (int i = 0; i < 1800; i++) sim.Step();
+        var fb = new FrameBuffer(640, 300);
+        new SceneRenderer().Render(sim, fb);
+
+        var boxes = SceneRenderer.HitBoxes(sim, fb.Height).ToList();
+        Assert.Equal(sim.Workers.Count, boxes.Count);
+        foreach (var (x, y, w, h) in boxes)
+        {
+            int drawn = 0;
+            for (int yy = y; yy < y + h; yy++)
+            for (int xx = x; xx < x + w; xx++)
+                if ((uint)xx < 640 && (uint)yy < 300 && fb.Pixels[yy * 640 + xx] != 0) drawn++;
+            Assert.True(drawn > w * h / 4, $"box at {x},{y}: {drawn} drawn pixels");
+        }
+
+        var (bx, by, bw, bh) = boxes[0];
+        var worker = sim.Workers[0];
+        Assert.True(sim.PokeAt(bx + bw / 2.0, fb.Height - 1 - (by + bh / 2.0) - worker.JumpOffset));
+        Assert.Equal(1, sim.Stats.Pokes);
+    }
+
+    [Fact]
+    public void WorkerHeadIsCentredInTheIcon()
+    {
+        var px = IconArt.WorkerHead(24);
+        Assert.Equal(24 * 24, px.Length);
+        // Scale 2 gives a 22-px head at offset 1: the outer rows and columns stay empty.
+        for (int i = 0; i < 24; i++)
+            Assert.All(new[] { px[i], px[23 * 24 + i], px[i * 24], px[i * 24 + 23] }, p => Assert.Equal(0u, p));
+        Assert.Equal(0xFFu, px[12 * 24 + 12] >> 24);
+        Assert.Equal(64, IconArt.WorkerHead(8).Length);
+    }
+
+    [Fact]
     public void EveryWorkerAnimComposesASprite()
     {
         foreach (var anim in Enum.GetValues<WorkerAnim>())

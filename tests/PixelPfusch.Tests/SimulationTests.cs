@@ -2,6 +2,7 @@ using PixelPfusch.Core;
 using PixelPfusch.Core.Common;
 using PixelPfusch.Core.Structure;
 using PixelPfusch.Core.Visitors;
+using PixelPfusch.Core.Workers;
 
 namespace PixelPfusch.Tests.Core;
 
@@ -178,6 +179,48 @@ public class SimulationTests
         Assert.All(sim.Workers, w => Assert.InRange(w.X, 4, 316));
         Run(sim, 30);
         Assert.NotEmpty(sim.Building.Parts);
+    }
+
+    [Fact]
+    public void PokeAtAWorkerMakesItReactOnceTheCooldownAllows()
+    {
+        var sim = NewSim();
+        Run(sim, 30);
+        // Two normal workers with nobody else near enough to take the poke.
+        var alone = sim.Workers.Where(w => w.Mode == WorkerMode.Normal &&
+                                           sim.Workers.All(o => o == w || Math.Abs(o.X - w.X) > 14)).Take(2).ToList();
+        Assert.Equal(2, alone.Count);
+        var (a, b) = (alone[0], alone[1]);
+
+        Assert.True(sim.PokeAt(a.X, a.Y + 10));
+        Assert.Equal(WorkerMode.Reacting, a.Mode);
+        Assert.Equal(1, sim.Stats.Pokes);
+
+        // Straight after, the global cooldown refuses a poke at another worker.
+        Assert.True(sim.PokeAt(b.X, b.Y + 10));
+        Assert.Equal(1, sim.Stats.Pokes);
+        Assert.Equal(0, b.PokeCooldown);
+
+        double sky = sim.Workers.Max(w => w.Y) + 40;
+        Assert.False(sim.PokeAt(a.X, sky));
+    }
+
+    [Fact]
+    public void NewRoundEndsTheRoundAsManual()
+    {
+        var sim = NewSim();
+        Run(sim, 60);
+        Assert.Equal(RoundPhase.Building, sim.Phase);
+        Assert.NotEmpty(sim.Building.Parts);
+
+        sim.NewRound();
+
+        Assert.Equal(2, sim.Round);
+        Assert.Empty(sim.Building.Parts);
+        Assert.Empty(sim.Debris.Pieces);
+        var ended = Assert.Single(sim.History);
+        Assert.Equal(1, ended.Round);
+        Assert.Equal("manuell", ended.EndReason);
     }
 
     [Fact]
