@@ -11,19 +11,16 @@ public static class MonitorService
     private const uint MONITORINFOF_PRIMARY = 1;
     private const int MDT_EFFECTIVE_DPI = 0;
 
-    [StructLayout(LayoutKind.Sequential)]
-    private struct RECT { public int Left, Top, Right, Bottom; }
-
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
     private struct MONITORINFOEX
     {
         public int cbSize;
-        public RECT rcMonitor, rcWork;
+        public Native.RECT rcMonitor, rcWork;
         public uint dwFlags;
         [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)] public string szDevice;
     }
 
-    private delegate bool MonitorEnumProc(nint hMonitor, nint hdc, ref RECT rect, nint data);
+    private delegate bool MonitorEnumProc(nint hMonitor, nint hdc, ref Native.RECT rect, nint data);
 
     [DllImport("user32.dll")] private static extern bool EnumDisplayMonitors(nint hdc, nint clip, MonitorEnumProc proc, nint data);
     [DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern bool GetMonitorInfo(nint hMonitor, ref MONITORINFOEX info);
@@ -33,7 +30,7 @@ public static class MonitorService
     public static IReadOnlyList<MonitorInfo> GetMonitors()
     {
         var list = new List<MonitorInfo>();
-        EnumDisplayMonitors(0, 0, (nint h, nint _, ref RECT _, nint _) =>
+        EnumDisplayMonitors(0, 0, (nint h, nint _, ref Native.RECT _, nint _) =>
         {
             var mi = new MONITORINFOEX { cbSize = Marshal.SizeOf<MONITORINFOEX>() };
             if (!GetMonitorInfo(h, ref mi)) return true;

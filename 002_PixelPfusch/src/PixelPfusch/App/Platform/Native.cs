@@ -9,6 +9,9 @@ public static class Native
     public struct POINT { public int X, Y; }
 
     [StructLayout(LayoutKind.Sequential)]
+    public struct RECT { public int Left, Top, Right, Bottom; }
+
+    [StructLayout(LayoutKind.Sequential)]
     private struct LASTINPUTINFO { public uint cbSize, dwTime; }
 
     [DllImport("user32.dll")] public static extern bool IsWindow(nint hWnd);

@@ -19,10 +19,7 @@ public sealed class ScreenWindow : IDisposable
     private const int WS_POPUP = unchecked((int)0x80000000), WS_CHILD = 0x40000000, WS_EX_TOPMOST = 0x8;
     private const int SW_SHOW = 5, SW_SHOWNA = 8;
 
-    [StructLayout(LayoutKind.Sequential)]
-    private struct RECT { public int Left, Top, Right, Bottom; }
-
-    [DllImport("user32.dll")] private static extern bool GetClientRect(nint hWnd, out RECT rect);
+    [DllImport("user32.dll")] private static extern bool GetClientRect(nint hWnd, out Native.RECT rect);
     [DllImport("user32.dll")] private static extern bool ShowWindow(nint hWnd, int cmd);
 
     private readonly HwndSource _source;
