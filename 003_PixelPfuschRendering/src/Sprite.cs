@@ -443,7 +443,9 @@ public static class VisitorSprites
     {
         // Musicians put role in the dir slot and pack step, play and spin into one 4-bit frame
         // field (bit 0 step, bit 1 play, bits 2-3 spin), so the combinations cannot collide. Role
-        // itself is not masked, so each distinct out-of-range role gets its own cache entry.
+        // itself is not masked, so each distinct out-of-range role gets its own cache entry. The
+        // image is drawn from the same masked values as the key.
+        step &= 1; play &= 1; spin &= 3;
         return Cached((4, role, look & 7, ((step & 1) | ((play & 1) << 1) | ((spin & 3) << 2)), 0), () =>
         {
             var m = new SpriteCanvas(24, 32);

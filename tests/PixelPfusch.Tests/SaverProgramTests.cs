@@ -45,6 +45,21 @@ public sealed class SaverProgramTests : IDisposable
         Assert.Equal((800, 600), (w, h));
     }
 
+    [Fact]
+    public void RebuildsItsScreensWhenTheDisplayModeChanges()
+    {
+        // After the start's grace period the display is switched to 640x480; the rebuilt screen
+        // must still take the screenshot.
+        var shot = Path.Combine(_home, "shot.png");
+        var (code, output) = Run("--screenshot " + shot + " --after 6", screen: "800x600x24",
+            meanwhile: "sleep 3; xrandr --newmode m640 23.75 640 664 720 800 480 483 487 500 -hsync +vsync"
+                + " && xrandr --addmode screen m640 && xrandr --output screen --mode m640");
+        Assert.True(code == 0, output);
+        Assert.True(File.Exists(shot), output);
+        var (w, h, _) = ReadPng(shot);
+        Assert.Equal((640, 480), (w, h));
+    }
+
     [Theory]
     [InlineData("--help", 0, "pixelpfusch -root")]
     [InlineData("-window-id 0", 2, "--window-id erwartet eine X11-Fensternummer")]
@@ -69,11 +84,16 @@ public sealed class SaverProgramTests : IDisposable
         Assert.True(File.Exists(file));
     }
 
-    /// <summary>Runs the saver, under a fresh Xvfb screen of the given size when one is named.</summary>
-    private (int Code, string Output) Run(string args, string? screen = null, string? configHome = null)
+    /// <summary>
+    /// Runs the saver, under a fresh Xvfb screen of the given size when one is named, with a shell
+    /// command running meanwhile on that screen.
+    /// </summary>
+    private (int Code, string Output) Run(string args, string? screen = null, string? configHome = null, string? meanwhile = null)
     {
         var psi = new ProcessStartInfo(screen is null ? "dotnet" : "xvfb-run") { RedirectStandardOutput = true, RedirectStandardError = true };
-        if (screen is not null) foreach (var a in new[] { "-a", "-s", "-screen 0 " + screen, "dotnet" }) psi.ArgumentList.Add(a);
+        if (screen is not null) foreach (var a in new[] { "-a", "-s", "-screen 0 " + screen }) psi.ArgumentList.Add(a);
+        if (screen is not null && meanwhile is not null) foreach (var a in new[] { "sh", "-c", "(" + meanwhile + ") & exec \"$0\" \"$@\"" }) psi.ArgumentList.Add(a);
+        if (screen is not null) psi.ArgumentList.Add("dotnet");
         psi.ArgumentList.Add(Saver);
         foreach (var a in args.Split(' ', StringSplitOptions.RemoveEmptyEntries)) psi.ArgumentList.Add(a);
         psi.Environment["HOME"] = _home;

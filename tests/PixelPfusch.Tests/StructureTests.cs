@@ -43,6 +43,19 @@ public class StructureSolverTests
     }
 
     [Fact]
+    public void PointLoadOnAColumnGoesDownThroughTheColumn()
+    {
+        var b = Portal();
+        var column = b.ColumnAt(2, 0)!;
+        double bare = StructureSolver.Solve(b, []).Ratio[column];
+        var r = StructureSolver.Solve(b, [new PointLoad(column, 32, 3.0)]);
+
+        // The load sits on the column's upper end, so the column carries it.
+        Assert.True(r.Ratio[column] > bare, $"{r.Ratio[column]} <= {bare}");
+        Assert.Equal(17, r.TotalLoad, 6);
+    }
+
+    [Fact]
     public void HeavyFixtureOnLongCantileverGoesPastOne()
     {
         var bare = StructureSolver.Solve(Cantilever(), []);

@@ -154,7 +154,7 @@ public static class StructureSolver
             if (l.Support.Kind == PartKind.Floor) SpreadSpan(l.Support, l.X, l.Weight);
             else if (l.Support.IsMember && Supported(l.Support))
             {
-                var hi = l.Support.J <= l.Support.J2 ? Get(l.Support.I, l.Support.J) : Get(l.Support.I2, l.Support.J2);
+                var hi = l.Support.J >= l.Support.J2 ? Get(l.Support.I, l.Support.J) : Get(l.Support.I2, l.Support.J2);
                 hi.F += l.Weight;
                 total += l.Weight;
             }

@@ -342,6 +342,8 @@ internal sealed class SdlSaver : IDisposable
 
                 case SDL_EventType.SDL_EVENT_WINDOW_CLOSE_REQUESTED:
                 case SDL_EventType.SDL_EVENT_WINDOW_DESTROYED:
+                    // Windows that Rebuild has already destroyed are no longer ours and end nothing.
+                    if (Find(e.window.windowID) is null) break;
                     Exit("window closed");
                     return;
 
