@@ -6,14 +6,14 @@ using PixelPfusch.Rendering;
 namespace PixelPfusch.Tests;
 
 /// <summary>
-/// Starts the built saver (002_PixelPfusch) as its own process. The runs that draw need xvfb-run
+/// Starts the built saver (PixelPfusch) as its own process. The runs that draw need xvfb-run
 /// and fail where it is missing.
 /// </summary>
 public sealed class SaverProgramTests : IDisposable
 {
-    // The saver is built beside the tests: tests/PixelPfusch.Tests/bin/… → 002_PixelPfusch/bin/….
+    // The saver is built beside the tests: tests/PixelPfusch.Tests/bin/… → PixelPfusch/bin/….
     private static readonly string Saver = Path.Combine(
-        AppContext.BaseDirectory.Replace(Path.Combine("tests", "PixelPfusch.Tests"), "002_PixelPfusch"), "pixelpfusch.dll");
+        AppContext.BaseDirectory.Replace(Path.Combine("tests", "PixelPfusch.Tests"), "PixelPfusch"), "pixelpfusch.dll");
 
     // HOME and the XDG folders of the child point here, so nothing is written to the real home.
     private readonly string _home = Directory.CreateTempSubdirectory("pixelpfusch-").FullName;
