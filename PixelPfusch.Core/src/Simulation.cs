@@ -79,9 +79,9 @@ public sealed class Simulation
     public double Shake { get; private set; }
 
     readonly List<Visitor> _visitors = new();
-    Rng _vrng = new(1);
+    Rng _visitorRng = new(1);
     double _visitorTimer;
-    int _visitorIds;
+    int _lastVisitorId;
     double _impulse;
     double _blameTime = double.NegativeInfinity;
     string? _blame;
@@ -442,7 +442,7 @@ public sealed class Simulation
         if (p.IsMember) return ((Grid.X(p.I) + Grid.X(p.I2)) / 2, (Grid.Y(p.J) + Grid.Y(p.J2)) / 2);
         return p.Kind == PartKind.Foundation
             ? (Grid.X(p.I), 2)
-            : (Grid.X(p.I) + p.Span * 16 / 2.0, Grid.Y(p.J) + 10);
+            : (Grid.X(p.I) + p.Span * GridSpec.BayWidth / 2.0, Grid.Y(p.J) + 10);
     }
 
     // ---------------------------------------------------------------------
@@ -781,7 +781,7 @@ public sealed class Simulation
             int b = Grid.BayAt(FinaleFlagX);
             var spec = PartSpec.Fixture(PartKind.Flag, b, FinaleLevel, 1, 0);
             if (Building.CanPlace(spec)) Building.Add(spec);
-            Particles.Burst(ParticleKind.Spark, FinaleFlagX, FinaleLevel * 24 + 20, 10, 40, 0.8, Rng);
+            Particles.Burst(ParticleKind.Spark, FinaleFlagX, FinaleLevel * GridSpec.StoryHeight + 20, 10, 40, 0.8, Rng);
         }
         if (PhaseTime > 4.5)
         {
@@ -827,7 +827,7 @@ public sealed class Simulation
         double x = Math.Abs(span.x0 - preferredX) < Math.Abs(span.x1 - preferredX) ? span.x0 + 2 : span.x1 - 2;
         Ropes.Add(new ClimbLink { Id = 9000, X = x, Low = 0, High = FinaleLevel, Kind = LinkKind.Rope });
         _ropesDirty = true;
-        Particles.Burst(ParticleKind.Dust, x, FinaleLevel * 24, 4, 10, 0.6, Rng);
+        Particles.Burst(ParticleKind.Dust, x, FinaleLevel * GridSpec.StoryHeight, 4, 10, 0.6, Rng);
     }
 
     internal void AddScaffold(double x, int level)
@@ -960,10 +960,10 @@ public sealed class Simulation
         _blame = null;
         // Visitors have their own RNG stream, so summoning a visitor by hand does not shift the
         // random draws used by the building logic.
-        _vrng = new Rng(Config.Seed * 6007 + Round * 7349 + 17);
+        _visitorRng = new Rng(Config.Seed * 6007 + Round * 7349 + 17);
         // The first visitor arrives between 45 s and 45 s plus one mean interval. UpdateVisitors
         // counts down only after 20 s of round time and only while no other visitor is present.
-        _visitorTimer = _vrng.Range(45.0, 45.0 + MeanVisitorInterval);
+        _visitorTimer = _visitorRng.Range(45.0, 45.0 + MeanVisitorInterval);
     }
 
     public static double VehicleLength(VisitorKind k) => k switch
@@ -1007,7 +1007,7 @@ public sealed class Simulation
         if (p.Kind == PartKind.Floor)
         {
             double left = Grid.X(Math.Min(p.I, p.I2));
-            return (left, Grid.Y(p.J) - 5, left + 16, Grid.Y(p.J));
+            return (left, Grid.Y(p.J) - 5, left + GridSpec.BayWidth, Grid.Y(p.J));
         }
         if (p.IsMember)
         {
@@ -1015,7 +1015,7 @@ public sealed class Simulation
             return (Math.Min(xa, xb) - 3, Grid.Y(Math.Min(p.J, p.J2)), Math.Max(xa, xb) + 3, Grid.Y(Math.Max(p.J, p.J2)));
         }
         double x = Grid.X(p.I);
-        return (x, Grid.Y(p.J), x + p.Span * 16, Grid.Y(p.J) + 20);
+        return (x, Grid.Y(p.J), x + p.Span * GridSpec.BayWidth, Grid.Y(p.J) + 20);
     }
 
     double DistanceToPart(Part p, double x, double y)
@@ -1049,31 +1049,31 @@ public sealed class Simulation
         };
         // Ufo erst, wenn genug steht
         if (Building.MemberCount >= 6) table.Add((VisitorKind.Ufo, 1.4));
-        return _vrng.Weighted(table);
+        return _visitorRng.Weighted(table);
     }
 
     public Visitor Summon(VisitorKind kind, int size = 0)
     {
-        int dir = _vrng.Sign();
+        int dir = _visitorRng.Sign();
         double W = Grid.WorldWidth, H = Grid.WorldHeight;
-        var v = new Visitor { Id = ++_visitorIds, Kind = kind, Dir = dir, Variant = _vrng.Next(4) };
+        var v = new Visitor { Id = ++_lastVisitorId, Kind = kind, Dir = dir, Variant = _visitorRng.Next(4) };
         switch (kind)
         {
             case VisitorKind.Meteor:
-                v.Size = size is >= 1 and <= 3 ? size : _vrng.Weighted((1, 0.5), (2, 0.32), (3, 0.18));
+                v.Size = size is >= 1 and <= 3 ? size : _visitorRng.Weighted((1, 0.5), (2, 0.32), (3, 0.18));
                 var (tx, ty) = MeteorTarget(v.Size);
                 v.TargetY = ty;
                 {
                     double sy = H + 24;                                   // von oben
-                    double fromY = sy - ty;
-                    double spread = _vrng.Range(0.45, 0.9);
+                    double drop = sy - ty;
+                    double spread = _visitorRng.Range(0.45, 0.9);
                     // The start point lies up and against the flight direction, shifted sideways
                     // by 0.45–0.9 times the drop height. The velocity points at the target at 150
                     // + 35*size px/s; gravity in UpdateMeteor bends the path downwards after that.
-                    double sx = tx - dir * fromY * spread;
+                    double sx = tx - dir * drop * spread;
                     double speed = 150 + 35 * v.Size;
-                    double len = Math.Sqrt((tx - sx) * (tx - sx) + fromY * fromY);
-                    v.X = sx; v.Y = sy; v.Vx = (tx - sx) / len * speed; v.Vy = -fromY / len * speed;
+                    double len = Math.Sqrt((tx - sx) * (tx - sx) + drop * drop);
+                    v.X = sx; v.Y = sy; v.Vx = (tx - sx) / len * speed; v.Vy = -drop / len * speed;
                 }
                 break;
             case VisitorKind.Truck:
@@ -1087,7 +1087,7 @@ public sealed class Simulation
             case VisitorKind.Ufo:
                 v.X = dir > 0 ? -30 : W + 30;
                 v.Y = UfoCruiseY();
-                v.TargetX = Math.Clamp(BuildingCenterX() + _vrng.Range(-24, 24), 30, W - 30);
+                v.TargetX = Math.Clamp(BuildingCenterX() + _visitorRng.Range(-24, 24), 30, W - 30);
                 break;
             case VisitorKind.Band:
                 v.Size = size > 0 ? size : 7;
@@ -1101,7 +1101,7 @@ public sealed class Simulation
         return v;
     }
 
-    double UfoCruiseY() => Math.Clamp(Building.TopLevel * 24 + 58, 46, Grid.WorldHeight - 14);
+    double UfoCruiseY() => Math.Clamp(Building.TopLevel * GridSpec.StoryHeight + 58, 46, Grid.WorldHeight - 14);
 
     (double x, double y) MeteorTarget(int size)
     {
@@ -1111,16 +1111,16 @@ public sealed class Simulation
         if (members.Count > 0 && size >= 3)
         {
             var (lo, hi) = BuildingExtent();
-            double tall = Math.Max(1, Building.TopLevel) * 24;
-            return ((lo + hi) / 2 + _vrng.Range(-8, 8), tall * _vrng.Range(0.35, 0.6));
+            double tall = Math.Max(1, Building.TopLevel) * GridSpec.StoryHeight;
+            return ((lo + hi) / 2 + _visitorRng.Range(-8, 8), tall * _visitorRng.Range(0.35, 0.6));
         }
-        if (members.Count > 0 && _vrng.Chance(0.75))
+        if (members.Count > 0 && _visitorRng.Chance(0.75))
         {
-            var m = members[_vrng.Next(members.Count)];
+            var m = members[_visitorRng.Next(members.Count)];
             return PartCenter(m);
         }
         var (lo2, hi2) = BuildingExtent();
-        return (Math.Clamp(_vrng.Range(lo2 - 120, hi2 + 120), 10, Grid.WorldWidth - 10), 0);
+        return (Math.Clamp(_visitorRng.Range(lo2 - 120, hi2 + 120), 10, Grid.WorldWidth - 10), 0);
     }
 
     void UpdateVisitors()
@@ -1132,7 +1132,7 @@ public sealed class Simulation
             {
                 Summon(PickVisitorKind());
                 // The next gap is drawn uniformly from 55 % to 145 % of the mean.
-                _visitorTimer = MeanVisitorInterval * _vrng.Range(0.55, 1.45);
+                _visitorTimer = MeanVisitorInterval * _visitorRng.Range(0.55, 1.45);
             }
         }
 
@@ -1175,9 +1175,9 @@ public sealed class Simulation
         v.X += v.Vx * Dt;
         v.Y += v.Vy * Dt;
 
-        Particles.Emit(ParticleKind.Spark, v.X + _vrng.Range(-1, 1), v.Y + _vrng.Range(-1, 1),
-            -v.Vx * 0.1 + _vrng.Range(-8, 8), -v.Vy * 0.1 + _vrng.Range(0, 10), 0.35 + 0.1 * v.Size, 1, _vrng);
-        if (Ticks % 4 == 0) Particles.Emit(ParticleKind.Smoke, v.X, v.Y, _vrng.Range(-4, 4), _vrng.Range(0, 6), 0.5 + 0.2 * v.Size, 1 + v.Size / 2, _vrng);
+        Particles.Emit(ParticleKind.Spark, v.X + _visitorRng.Range(-1, 1), v.Y + _visitorRng.Range(-1, 1),
+            -v.Vx * 0.1 + _visitorRng.Range(-8, 8), -v.Vy * 0.1 + _visitorRng.Range(0, 10), 0.35 + 0.1 * v.Size, 1, _visitorRng);
+        if (Ticks % 4 == 0) Particles.Emit(ParticleKind.Smoke, v.X, v.Y, _visitorRng.Range(-4, 4), _visitorRng.Range(0, 6), 0.5 + 0.2 * v.Size, 1 + v.Size / 2, _visitorRng);
 
         if (v.X < -80 || v.X > Grid.WorldWidth + 80) { v.Done = true; return; }
         // While the meteor is still above the world, no hits are checked.
@@ -1202,7 +1202,7 @@ public sealed class Simulation
             if (FinaleGrace) { MeteorImpact(v, v.X, v.Y); return; }
             Blame(VisitorName(v.Kind));
             foreach (var m in hit) if (Building.Parts.Contains(m)) Break(m, "Meteorit");
-            Particles.Burst(ParticleKind.Spark, v.X, v.Y, 6, 40, 0.5, _vrng, 10);
+            Particles.Burst(ParticleKind.Spark, v.X, v.Y, 6, 40, 0.5, _visitorRng, 10);
             // Each tick spent passing through parts slows it by 4 %.
             v.Vx *= 0.96; v.Vy *= 0.96;     // reißt Schneisen
         }
@@ -1236,15 +1236,15 @@ public sealed class Simulation
             foreach (var (m, d) in hit.OrderBy(h => h.d).ThenBy(h => h.m.Id))
                 if (Building.Parts.Contains(m)) { m.Damage = Math.Min(1, m.Damage + dmg * (1 - d / r)); if (m.Damage >= 1) Break(m, "Meteorit"); }
         }
-        Debris.Kick(x, y, r * 1.6, 70 + 50 * v.Size, _vrng);
+        Debris.Kick(x, y, r * 1.6, 70 + 50 * v.Size, _visitorRng);
         _impulse = Math.Max(_impulse, 0.25 * v.Size);
 
-        Particles.Burst(ParticleKind.Spark, x, y, 10 + 10 * v.Size, 50 + 25 * v.Size, 0.8, _vrng, 20);
-        Particles.Burst(ParticleKind.Chip, x, y, 6 + 4 * v.Size, 60 + 20 * v.Size, 1.2, _vrng, 40);
-        Particles.Burst(ParticleKind.Smoke, x, y, 6 + 6 * v.Size, 18 + 8 * v.Size, 2.2, _vrng, 8);
-        Particles.Burst(ParticleKind.Dust, x, y, 10 + 6 * v.Size, 30, 1.6, _vrng, 10);
+        Particles.Burst(ParticleKind.Spark, x, y, 10 + 10 * v.Size, 50 + 25 * v.Size, 0.8, _visitorRng, 20);
+        Particles.Burst(ParticleKind.Chip, x, y, 6 + 4 * v.Size, 60 + 20 * v.Size, 1.2, _visitorRng, 40);
+        Particles.Burst(ParticleKind.Smoke, x, y, 6 + 6 * v.Size, 18 + 8 * v.Size, 2.2, _visitorRng, 8);
+        Particles.Burst(ParticleKind.Dust, x, y, 10 + 6 * v.Size, 30, 1.6, _visitorRng, 10);
         Debris.Spawn(DebrisShape.Rock, x, y + 2 + v.Size, 1.5 + v.Size, 1.5 + v.Size, 0,
-            2 + 2 * v.Size, _vrng, v.Size, false, v.Vx * 0.1, 30);
+            2 + 2 * v.Size, _visitorRng, v.Size, false, v.Vx * 0.1, 30);
 
         foreach (var w in Workers)
         {
@@ -1256,7 +1256,7 @@ public sealed class Simulation
             // on the ground are dazed. Out to 5 times the radius plus 60 px, they only react.
             if (d < r * 1.4)
             {
-                if (w.Level > 0 || w.OnLadder) StartFall(w, Math.Sign(dx + 0.01) * _vrng.Range(30, 70), _vrng.Range(50, 90));
+                if (w.Level > 0 || w.OnLadder) StartFall(w, Math.Sign(dx + 0.01) * _visitorRng.Range(30, 70), _visitorRng.Range(50, 90));
                 else
                 {
                     w.Facing = dx > 0 ? -1 : 1;
@@ -1264,7 +1264,7 @@ public sealed class Simulation
                 }
             }
             else if (d < r * 5 + 60)
-                React(w, _vrng.Chance(0.5) ? WorkerAnim.Laugh : WorkerAnim.IdleLook, 1.3, Emote.Exclaim, x);
+                React(w, _visitorRng.Chance(0.5) ? WorkerAnim.Laugh : WorkerAnim.IdleLook, 1.3, Emote.Exclaim, x);
         }
     }
 
@@ -1289,7 +1289,7 @@ public sealed class Simulation
             {
                 v.ShotTime = 0;
                 _impulse = Math.Max(_impulse, 0.9);
-                Particles.Burst(ParticleKind.Smoke, v.X + v.Dir * 26, 11, 8, 14, 1.4, _vrng, 6);
+                Particles.Burst(ParticleKind.Smoke, v.X + v.Dir * 26, 11, 8, 14, 1.4, _visitorRng, 6);
                 foreach (var w in Workers)
                     if (Math.Abs(w.X - v.X) < 160) React(w, WorkerAnim.Laugh, 1.6, Emote.Exclaim, v.X);
             }
@@ -1306,7 +1306,7 @@ public sealed class Simulation
         // Adding the Id staggers smoke puffs between visitors.
         if ((Ticks + v.Id) % (v.Kind == VisitorKind.Tank ? 6 : 10) == 0)
             Particles.Emit(ParticleKind.Smoke, v.X - v.Dir * (len / 2 - 2), 1, -v.Dir * 8, 5, 1.3,
-                v.Kind == VisitorKind.Tank ? 3 : 2, _vrng);
+                v.Kind == VisitorKind.Tank ? 3 : 2, _visitorRng);
 
         // The gap between the vehicle's body and the building's extent. The shaking fades linearly
         // to zero at 110 px, with a 21 rad/s flutter of ±20 %.
@@ -1321,7 +1321,7 @@ public sealed class Simulation
             foreach (var w in Workers.Where(w => w.Level == 0).OrderBy(w => Math.Abs(w.X - v.X)))
             {
                 if (n++ >= 2) break;
-                React(w, v.Kind == VisitorKind.Tank ? WorkerAnim.IdleLook : _vrng.Chance(0.5) ? WorkerAnim.Jump : WorkerAnim.IdleLook, 1.5,
+                React(w, v.Kind == VisitorKind.Tank ? WorkerAnim.IdleLook : _visitorRng.Chance(0.5) ? WorkerAnim.Jump : WorkerAnim.IdleLook, 1.5,
                     v.Kind == VisitorKind.Tank ? Emote.Curse : Emote.None, v.X);
             }
         }
@@ -1332,12 +1332,12 @@ public sealed class Simulation
         v.X += v.Vx * Dt;
         // The reference point is halfway along the column; back is the last musician. The band
         // counts as gone only when the last musician is 10 px off screen.
-        double front = v.X - v.Dir * (v.Size - 1) * BandSpacing / 2;
+        double middle = v.X - v.Dir * (v.Size - 1) * BandSpacing / 2;
         double back = v.X - v.Dir * (v.Size - 1) * BandSpacing;
         if ((v.Dir > 0 && back > Grid.WorldWidth + 10) || (v.Dir < 0 && back < -10)) v.Done = true;
 
         var (lo, hi) = BuildingExtent();
-        double dist = Math.Max(0, Math.Max(lo - front, front - hi));
+        double dist = Math.Max(0, Math.Max(lo - middle, middle - hi));
         double near = Building.MemberCount > 0 ? Math.Clamp(1 - dist / 120, 0, 1) : 0;
         // Gleichschritt schaukelt sich auf, solange die Kapelle nah am Bau ist
         if (near > 0.3) v.Resonance = Math.Min(1, v.Resonance + 0.002); else v.Resonance = Math.Max(0, v.Resonance - 0.005);
@@ -1346,17 +1346,17 @@ public sealed class Simulation
 
         if ((Ticks + v.Id) % 12 == 0)
         {
-            int m = _vrng.Next(v.Size);
+            int m = _visitorRng.Next(v.Size);
             double mx = v.X - v.Dir * m * BandSpacing;
-            Particles.Emit(ParticleKind.Note, mx + _vrng.Range(-3, 3), 22, _vrng.Range(-6, 6), _vrng.Range(10, 18), 1.8, 1, _vrng);
+            Particles.Emit(ParticleKind.Note, mx + _visitorRng.Range(-3, 3), 22, _visitorRng.Range(-6, 6), _visitorRng.Range(10, 18), 1.8, 1, _visitorRng);
         }
 
         if ((Ticks + v.Id) % 30 == 0)
             foreach (var w in Workers)
             {
-                if (Math.Abs(w.X - front) > 100 + v.Size * BandSpacing / 2) continue;
-                if (w.Level == 0 && _vrng.Chance(0.35)) React(w, WorkerAnim.Cheer, 1.6, Emote.Note, front);
-                else if (w.Level > 0 && _vrng.Chance(0.12)) React(w, WorkerAnim.Cheer, 1.2, Emote.Note, front);
+                if (Math.Abs(w.X - middle) > 100 + v.Size * BandSpacing / 2) continue;
+                if (w.Level == 0 && _visitorRng.Chance(0.35)) React(w, WorkerAnim.Cheer, 1.6, Emote.Note, middle);
+                else if (w.Level > 0 && _visitorRng.Chance(0.12)) React(w, WorkerAnim.Cheer, 1.2, Emote.Note, middle);
             }
     }
 
@@ -1376,7 +1376,7 @@ public sealed class Simulation
                     v.Stage = VisitorStage.Act;
                     // With no standing members the UFO fires no shots and goes straight on to
                     // abduct something or leave.
-                    v.ShotsLeft = Building.MemberCount > 0 ? _vrng.Range(3, 6) : 0;
+                    v.ShotsLeft = Building.MemberCount > 0 ? _visitorRng.Range(3, 6) : 0;
                     v.Timer = 1.0;
                     foreach (var w in Workers)
                         if (Math.Abs(w.X - v.X) < 160) React(w, WorkerAnim.IdleLook, 1.6, Emote.Exclaim, v.X);
@@ -1431,7 +1431,7 @@ public sealed class Simulation
                     v.Tractor = false;
                     v.Stage = VisitorStage.Leave;
                     v.Vx = v.Dir * 10;
-                    Particles.Burst(ParticleKind.Spark, v.X, v.Y - 4, 8, 20, 0.6, _vrng, 0);
+                    Particles.Burst(ParticleKind.Spark, v.X, v.Y - 4, 8, 20, 0.6, _visitorRng, 0);
                 }
                 return;
             }
@@ -1454,25 +1454,25 @@ public sealed class Simulation
             Part target;
             // A part that was just shot at is hit again 55 % of the time. Otherwise more heavily
             // loaded members and columns are more likely to be picked.
-            if (last != null && Building.Parts.Contains(last) && _vrng.Chance(0.55)) target = last;
+            if (last != null && Building.Parts.Contains(last) && _visitorRng.Chance(0.55)) target = last;
             else
             {
                 var members = Building.Members.ToList();
-                target = _vrng.Weighted(members.Select(m => (m, 0.25 + m.RawRatio * m.RawRatio + (m.Kind == PartKind.Column ? 0.3 : 0))).ToList());
+                target = _visitorRng.Weighted(members.Select(m => (m, 0.25 + m.RawRatio * m.RawRatio + (m.Kind == PartKind.Column ? 0.3 : 0))).ToList());
             }
             v.LastTarget = target;
             v.BeamTarget = target;
             (v.BeamX, v.BeamY) = PartCenter(target);
-            v.TargetX = Math.Clamp(v.BeamX + _vrng.Range(-30, 30), 20, Grid.WorldWidth - 20);
+            v.TargetX = Math.Clamp(v.BeamX + _visitorRng.Range(-30, 30), 20, Grid.WorldWidth - 20);
             v.BeamOn = true;
             v.Tractor = false;
             v.BeamTime = 0.45;
             v.ShotsLeft--;
-            v.Timer = _vrng.Range(0.9, 1.5);
+            v.Timer = _visitorRng.Range(0.9, 1.5);
             return;
         }
 
-        if (!v.Abducted && _vrng.Chance(0.5) && StartAbduction(v)) return;
+        if (!v.Abducted && _visitorRng.Chance(0.5) && StartAbduction(v)) return;
         v.Abducted = true;
         v.Stage = VisitorStage.Leave;
         v.Vx = v.Dir * 10;
@@ -1482,13 +1482,13 @@ public sealed class Simulation
     {
         var target = v.BeamTarget;
         v.BeamTarget = null;
-        Particles.Burst(ParticleKind.Spark, v.BeamX, v.BeamY, 10, 40, 0.6, _vrng, 10);
-        Particles.Burst(ParticleKind.Smoke, v.BeamX, v.BeamY, 3, 8, 1.2, _vrng, 6);
+        Particles.Burst(ParticleKind.Spark, v.BeamX, v.BeamY, 10, 40, 0.6, _visitorRng, 10);
+        Particles.Burst(ParticleKind.Smoke, v.BeamX, v.BeamY, 3, 8, 1.2, _visitorRng, 6);
         // The beam burst is shown even if the target has already gone or grace is active; only the
         // damage is skipped.
         if (target == null || !Building.Parts.Contains(target) || FinaleGrace) return;
 
-        target.Damage = Math.Min(1, target.Damage + _vrng.Range(0.4, 0.65));
+        target.Damage = Math.Min(1, target.Damage + _visitorRng.Range(0.4, 0.65));
         Blame(VisitorName(v.Kind));
         if (target.Damage >= 1) Break(target, "Ufo");
 
@@ -1507,7 +1507,7 @@ public sealed class Simulation
             .OrderBy(f => f.Id).ToList();
         if (fixtures.Count > 0)
         {
-            var part = fixtures[_vrng.Next(fixtures.Count)];
+            var part = fixtures[_visitorRng.Next(fixtures.Count)];
             var (cx, cy) = PartCenter(part);
             v.Cargo = part.Kind switch
             {
@@ -1632,11 +1632,11 @@ public sealed class Simulation
         // All level heights crossed in this step are checked from the top down, so a fast fall
         // cannot skip through a floor. The 1e-6 epsilons keep a worker who sits exactly on a level
         // from rounding past it.
-        int top = (int)Math.Floor(prevY / 24 + 1e-6);
-        int bottom = Math.Max(0, (int)Math.Ceiling(w.Y / 24 - 1e-6));
+        int top = (int)Math.Floor(prevY / GridSpec.StoryHeight + 1e-6);
+        int bottom = Math.Max(0, (int)Math.Ceiling(w.Y / GridSpec.StoryHeight - 1e-6));
         for (int l = top; l >= bottom; l--)
         {
-            double ly = l * 24;
+            double ly = l * GridSpec.StoryHeight;
             if (ly > prevY + 0.01 || ly < w.Y - 0.01) continue;
             // A worker can land on a floor only if that floor is below LandBelow. Level 0 always
             // catches.
@@ -1652,7 +1652,7 @@ public sealed class Simulation
         // Landing clears the limit, so the next fall may end on any floor.
         w.LandBelow = int.MaxValue;
         w.Level = level;
-        w.Y = level * 24;
+        w.Y = level * GridSpec.StoryHeight;
         w.Vx = w.Vy = 0;
         w.Path = null;
         double fall = w.FallStartY - w.Y;
@@ -1766,7 +1766,7 @@ public sealed class Simulation
     {
         var link = w.Climbing!;
         w.X = link.X;
-        double target = w.ClimbTarget * 24.0;
+        double target = w.ClimbTarget * GridSpec.StoryHeight;
         double speed = (link.Kind == LinkKind.Rope ? RopeSpeed : ClimbSpeed) * w.SpeedFactor * Dt;
         // Workers on a scaffold are spread 2 px to the left or right by Id, so they do not
         // overlap.
@@ -1816,15 +1816,15 @@ public sealed class Simulation
             if (w.Carry != CarryKind.None && w.CarriedDebris == null)
             {
                 if (w.Climbing != null) { ContinueClimb(w); return; }
-                var mode = MoveTo(w, 0, DepotX, WA.Carry, CarrySpeed);
-                if (mode == MoveResult.Arrived)
+                var move = MoveTo(w, 0, DepotX, WA.Carry, CarrySpeed);
+                if (move == MoveResult.Arrived)
                 {
                     w.Carry = CarryKind.None;
                     // Depot stock never goes above 8.
                     DepotStock = Math.Min(8, DepotStock + 1);
                     SetAnim(w, WA.Pick);
                 }
-                else if (mode == MoveResult.Failed)
+                else if (move == MoveResult.Failed)
                 {
                     w.ReturnTimer += Dt;
                     if (w.ReturnTimer > 3) { DropCarried(w, true); w.ReturnTimer = 0; }
@@ -1847,8 +1847,8 @@ public sealed class Simulation
         // s, the worker jumps down.
         if (w.Level > 0 && w.IdleTime > 4)
         {
-            var mode = MoveTo(w, 0, DepotX + (w.Id % 5 - 2) * 7, WA.Walk, WalkSpeed);
-            if (mode == MoveResult.Failed && w.IdleTime > 14) StartFall(w, w.Facing * 15, 30);
+            var move = MoveTo(w, 0, DepotX + (w.Id % 5 - 2) * 7, WA.Walk, WalkSpeed);
+            if (move == MoveResult.Failed && w.IdleTime > 14) StartFall(w, w.Facing * 15, 30);
             return;
         }
 
@@ -1889,16 +1889,16 @@ public sealed class Simulation
         switch (w.Step)
         {
             case JobStep.ToDepot:
-                var m = MoveTo(w, 0, DepotX + (w.Id % 3 - 1) * 3, w.Carry != CarryKind.None ? WA.Carry : WA.Walk, WalkSpeed);
-                if (m == MoveResult.Arrived)
+                var depotMove = MoveTo(w, 0, DepotX + (w.Id % 3 - 1) * 3, w.Carry != CarryKind.None ? WA.Carry : WA.Walk, WalkSpeed);
+                if (depotMove == MoveResult.Arrived)
                 {
                     if (w.Carry != CarryKind.None) { w.Carry = CarryKind.None; DepotStock = Math.Min(8, DepotStock + 1); }
                     w.Step = JobStep.Picking;
                     w.Timer = 0.7;
                     w.Facing = DepotX >= w.X ? 1 : -1;
                 }
-                else if (m == MoveResult.Failed) Stuck(w, job);
-                else if (m != MoveResult.Waiting) w.StuckTime = 0;
+                else if (depotMove == MoveResult.Failed) Stuck(w, job);
+                else if (depotMove != MoveResult.Waiting) w.StuckTime = 0;
                 break;
 
             case JobStep.Picking:
@@ -1916,9 +1916,9 @@ public sealed class Simulation
             case JobStep.ToSite:
                 var spot = Planner.WorkSpot(job, w);
                 if (spot == null) { Planner.Unreachable(job); AbandonJob(w); return; }
-                var (mLevel, mx, face) = spot.Value;
-                var mode = MoveTo(w, mLevel, mx, w.Carry != CarryKind.None ? WA.Carry : WA.Walk, w.Carry != CarryKind.None ? CarrySpeed : WalkSpeed);
-                if (mode == MoveResult.Arrived)
+                var (spotLevel, spotX, face) = spot.Value;
+                var siteMove = MoveTo(w, spotLevel, spotX, w.Carry != CarryKind.None ? WA.Carry : WA.Walk, w.Carry != CarryKind.None ? CarrySpeed : WalkSpeed);
+                if (siteMove == MoveResult.Arrived)
                 {
                     if (!Planner.StillValid(job, true)) { Planner.Invalid(job); AbandonJob(w); return; }
                     w.Facing = face;
@@ -1930,7 +1930,7 @@ public sealed class Simulation
                     }
                     else { w.Step = JobStep.Working; w.Timer = job.WorkSeconds; }
                 }
-                else if (mode == MoveResult.Failed) Stuck(w, job);
+                else if (siteMove == MoveResult.Failed) Stuck(w, job);
                 else w.StuckTime = 0;
                 break;
 
@@ -1954,9 +1954,9 @@ public sealed class Simulation
                 break;
 
             case JobStep.ToDump:
-                var dm = MoveTo(w, 0, ContainerX + (w.Id % 3 - 1) * 2, WA.Carry, CarrySpeed);
-                if (dm == MoveResult.Arrived) { w.Step = JobStep.Dumping; w.Timer = 0.6; w.Facing = ContainerX >= w.X ? 1 : -1; }
-                else if (dm == MoveResult.Failed) { DropCarried(w, true); AbandonJob(w); }
+                var dumpMove = MoveTo(w, 0, ContainerX + (w.Id % 3 - 1) * 2, WA.Carry, CarrySpeed);
+                if (dumpMove == MoveResult.Arrived) { w.Step = JobStep.Dumping; w.Timer = 0.6; w.Facing = ContainerX >= w.X ? 1 : -1; }
+                else if (dumpMove == MoveResult.Failed) { DropCarried(w, true); AbandonJob(w); }
                 break;
 
             case JobStep.Dumping:
@@ -1973,14 +1973,14 @@ public sealed class Simulation
                 break;
 
             case JobStep.Returning:
-                var rm = MoveTo(w, 0, DepotX, WA.Carry, CarrySpeed);
-                if (rm == MoveResult.Arrived)
+                var returnMove = MoveTo(w, 0, DepotX, WA.Carry, CarrySpeed);
+                if (returnMove == MoveResult.Arrived)
                 {
                     w.Carry = CarryKind.None;
                     DepotStock = Math.Min(8, DepotStock + 1);
                     w.Job = null; w.Step = JobStep.None;
                 }
-                else if (rm == MoveResult.Failed) { DropCarried(w, true); w.Job = null; w.Step = JobStep.None; }
+                else if (returnMove == MoveResult.Failed) { DropCarried(w, true); w.Job = null; w.Step = JobStep.None; }
                 break;
 
             default:
@@ -2110,15 +2110,15 @@ public sealed class Simulation
             return;
         }
 
-        var mode = MoveTo(w, FinaleLevel, w.AssemblyX, WA.Walk, WalkSpeed * 1.1);
-        if (mode == MoveResult.Arrived)
+        var move = MoveTo(w, FinaleLevel, w.AssemblyX, WA.Walk, WalkSpeed * 1.1);
+        if (move == MoveResult.Arrived)
         {
             w.Arrived = true;
             w.StuckTime = 0;
             return;
         }
 
-        if (mode == MoveResult.Failed)
+        if (move == MoveResult.Failed)
         {
             w.StuckTime += Dt;
             SetAnim(w, WA.Wait);
@@ -2143,7 +2143,7 @@ public sealed class Simulation
                 w.Path = null;
             }
         }
-        else if (mode == MoveResult.Moving)
+        else if (move == MoveResult.Moving)
             w.StuckTime = Math.Max(0, w.StuckTime - Dt);
     }
 }
