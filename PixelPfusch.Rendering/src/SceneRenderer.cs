@@ -11,7 +11,7 @@ namespace PixelPfusch.Rendering;
 
 public sealed partial class SceneRenderer
 {
-    const int S = 24, B = 16;
+    const int S = GridSpec.StoryHeight, B = GridSpec.BayWidth;
 
     public static readonly string[] SignTexts = { "OK!", "VIP", "BÜRO", "LOFT", "WC", "TOP", "BAR", "SPA" };
 
@@ -83,10 +83,9 @@ public sealed partial class SceneRenderer
     // hum (17 rad/s instead of the slow 3.1).
     int SwayAmplitude()
     {
-        double r = _sim.MaxRatio;
         // Example: a ratio of 1.1 gives (1.1 - 0.85) * 4 = 1.0, one pixel; at 1.35 and above the
         // clamp holds it at 2.
-        double a = _sim.Phase == Core.RoundPhase.Collapse ? 2.0 : Math.Clamp((r - 0.85) * 4.0, 0, 2);
+        double a = _sim.Phase == Core.RoundPhase.Collapse ? 2.0 : Math.Clamp((_sim.MaxRatio - 0.85) * 4.0, 0, 2);
         // Jumps sway the frame while the jump lasts.
         if (_sim.Phase == Core.RoundPhase.FinaleCeremony && _sim.JumpIntensity > 0)
             a = Math.Max(a, Math.Min(2.0, _sim.JumpIntensity / 3.0));
@@ -147,7 +146,7 @@ public sealed partial class SceneRenderer
             int y = y0 + (int)((hh >> 8) % (uint)Math.Max(1, h));
             _fb.Set(x, y, Pal.Crack);
             // Bit 16 of the hash picks whether the second crack pixel steps down or up.
-            _fb.Set(x + 1, y + ((hh >> B & 1) == 0 ? 1 : -1), Pal.Crack);
+            _fb.Set(x + 1, y + ((hh >> 16 & 1) == 0 ? 1 : -1), Pal.Crack);
             // Heavy damage above 0.5 adds a third pixel, making each crack longer.
             if (p.Damage > 0.5) _fb.Set(x - 1, y + 1, Pal.Crack);
         }
@@ -248,10 +247,10 @@ public sealed partial class SceneRenderer
         // Sag starts at a load ratio of 0.7 and reaches its two-pixel cap at 1.1; for example 0.9
         // gives 1.0 pixel.
         double deflect = Math.Clamp((p.Ratio - 0.7) * 5.0, 0.0, 2.0);
-        int look = p.Variant % 3;
-        uint topC   = look == 1 ? Pal.WoodLight : look == 2 ? Pal.SteelLight : Pal.ConcreteLight;
-        uint mainC  = look == 1 ? Pal.Wood      : look == 2 ? Pal.Steel      : Pal.Concrete;
-        uint darkC  = look == 1 ? Pal.WoodDark  : look == 2 ? Pal.SteelDark  : Pal.ConcreteDark;
+        int material = p.Variant % 3;
+        uint topC   = material == 1 ? Pal.WoodLight : material == 2 ? Pal.SteelLight : Pal.ConcreteLight;
+        uint mainC  = material == 1 ? Pal.Wood      : material == 2 ? Pal.Steel      : Pal.Concrete;
+        uint darkC  = material == 1 ? Pal.WoodDark  : material == 2 ? Pal.SteelDark  : Pal.ConcreteDark;
         // The slab reaches one pixel past each grid point so neighbouring floors join without a
         // gap.
         for (int x = x1 - 1; x <= x2 + 1; x++)
@@ -264,11 +263,11 @@ public sealed partial class SceneRenderer
             _fb.Set(x, yy - 1, Pal.Outline);
             _fb.Set(x, yy, topC);
             _fb.Set(x, yy + 1, mainC);
-            int band = look == 1 && ((x + p.Id) % 6 == 0) ? 1 : 0;
+            int band = material == 1 && ((x + p.Id) % 6 == 0) ? 1 : 0;
             _fb.Set(x, yy + 2, band == 1 ? darkC : mainC);
             _fb.Set(x, yy + 3, darkC);
             _fb.Set(x, yy + 4, Pal.Outline); // the slab's lower seam
-            if (look == 2 && (x - x1) % 3 == 0) _fb.Set(x, yy + 2, Pal.SteelDark); // opening rib
+            if (material == 2 && (x - x1) % 3 == 0) _fb.Set(x, yy + 2, Pal.SteelDark); // opening rib
         }
         // Warning band above a floor whose end has neither a neighbouring floor nor a column below.
         bool infillA = _sim.Building.FloorAt(from - 1, p.J) == null && _sim.Building.ColumnAt(from, p.J - 1) == null;
@@ -507,9 +506,9 @@ public sealed partial class SceneRenderer
                 _fb.HLine(px + 1, px + pw - 2, py + ph - 2, Pal.WaterDark);
                 // The duck swims back and forth within pw - 12 pixels of the pond, bobbing one
                 // pixel three times a second.
-                int dx2 = px + 4 + (int)((Math.Sin(_t * 0.7 + p.Id) + 1) * (pw - 12) / 2), dy = py - 1 + (int)(_t * 3) % 2;
-                _fb.FillRect(dx2, dy, 3, 2, Pal.Duck);
-                _fb.Set(dx2 + 2, dy - 1, Pal.Duck); _fb.Set(dx2 + 3, dy - 1, Pal.DuckBeak);
+                int duckX = px + 4 + (int)((Math.Sin(_t * 0.7 + p.Id) + 1) * (pw - 12) / 2), duckY = py - 1 + (int)(_t * 3) % 2;
+                _fb.FillRect(duckX, duckY, 3, 2, Pal.Duck);
+                _fb.Set(duckX + 2, duckY - 1, Pal.Duck); _fb.Set(duckX + 3, duckY - 1, Pal.DuckBeak);
                 _fb.VLine(px + pw - 3, py - 4, py + 2, Pal.SteelLight);
                 _fb.VLine(px + pw - 1, py - 4, py + 2, Pal.SteelLight);
                 break;
@@ -871,8 +870,7 @@ public sealed partial class SceneRenderer
         }
         if (w.Carry == CarryKind.Debris && anim == WorkerAnim.Carry)
         {
-            var bundle = w.CarriedDebris;
-            if (bundle is { Count: > 1 })
+            if (w.CarriedDebris is { Count: > 1 })
             {
                 // a bundle held in front, with one brick on it
                 _fb.FillRect(x + (mirror ? -8 : 2), y - 15, 6, 3, Pal.ConcreteDark);
@@ -955,7 +953,7 @@ public sealed partial class SceneRenderer
     }
 
     // ---- visitors -----------------------------------------------------
-    int StreetRow => Math.Min(SY(-6), _fb.Height - 2);
+    int StreetRow => Math.Min(SY(Simulation.StreetY), _fb.Height - 2);
 
     void DrawVisitors()
     {
@@ -1008,14 +1006,14 @@ public sealed partial class SceneRenderer
     {
         int beat = (int)(v.Age * 2) % 2;
         int strum = (int)(v.Age * 4) % 2;
-        int note = (int)(v.Age * 6) % 4;
+        int spin = (int)(v.Age * 6) % 4;
         int feet = Math.Min(SY(-5), _fb.Height - 1);
         for (int i = 0; i < v.Size; i++)
         {
             // Band members walk in a line, 13 units apart, trailing behind the leader against the
             // walking direction.
-            double bx = v.X - v.Dir * i * 13.0;
-            var musician = VisitorSprites.Musician(VisitorSprites.Role(i), i + v.Variant, (beat + (i & 1)) & 1, (strum + i) & 1, note);
+            double bx = v.X - v.Dir * i * Simulation.BandSpacing;
+            var musician = VisitorSprites.Musician(VisitorSprites.Role(i), i + v.Variant, (beat + (i & 1)) & 1, (strum + i) & 1, spin);
             // Neighbouring musicians bob on alternate beats.
             _fb.Draw(musician, SX(bx), feet - ((beat + i) % 2), v.Dir < 0);
         }
@@ -1047,10 +1045,10 @@ public sealed partial class SceneRenderer
             }
             else
             {
-                int ex = x, ey = y + 5;
-                _fb.Line(ex - 1, ey, bx - 1, by, Pal.Laser, 1);
-                _fb.Line(ex + 1, ey, bx + 1, by, Pal.Laser, 1);
-                _fb.Line(ex, ey, bx, by, Pal.LaserCore, 1);
+                int ey = y + 5;
+                _fb.Line(x - 1, ey, bx - 1, by, Pal.Laser, 1);
+                _fb.Line(x + 1, ey, bx + 1, by, Pal.Laser, 1);
+                _fb.Line(x, ey, bx, by, Pal.LaserCore, 1);
                 _fb.FillRect(bx - 1, by - 1, 3, 3, Pal.LaserCore);
             }
         }

@@ -292,12 +292,12 @@ public static class VisitorSprites
                 for (int x = x0; x <= x1; x++)
                 {
                     // diagonal stripe phase, shifted by the frame
-                    bool flip = ((x + y * 2 + frame * 2) / 4 & 1) == 0;
-                    uint col = flip ? Pal.ContainerYellow : Pal.White;
+                    bool stripe = ((x + y * 2 + frame * 2) / 4 & 1) == 0;
+                    uint col = stripe ? Pal.ContainerYellow : Pal.White;
                     // With cy=10 and b=7 the top band covers y 2..4 and the bottom band y 16..17.
                     // The bottom test comes second, so it wins.
-                    if (y == 2 || y <= cy - b + 1) col = flip ? Pal.SignYellow : Pal.White;      // top rim band
-                    if (y >= cy + b - 1) col = flip ? Pal.ContainerDark : Pal.Tape;              // bottom rim band
+                    if (y == 2 || y <= cy - b + 1) col = stripe ? Pal.SignYellow : Pal.White;      // top rim band
+                    if (y >= cy + b - 1) col = stripe ? Pal.ContainerDark : Pal.Tape;              // bottom rim band
                     m.P(x, y, col);
                 }
             }
@@ -358,29 +358,29 @@ public static class VisitorSprites
             }
             // In state 3 only the barrel base and its tip shift back 2 px, to show recoil; the
             // level barrel of state 0 never shifts.
-            int flip = state == 3 ? -2 : 0;
+            int recoil = state == 3 ? -2 : 0;
             if (state == 0)
             {
-                m.R(78 + flip, 21, 17, 2, Pal.OliveDark);      // barrel level
+                m.R(78 + recoil, 21, 17, 2, Pal.OliveDark);      // barrel level
                 m.R(93, 20, 3, 4, Pal.OliveDark);
             }
             else
             {
-                m.Line(78 + flip, 21, 93 + flip, 14, Pal.OliveDark, 2);       // aim: slight up tilt
-                m.R(93 + flip, 12, 3, 3, Pal.OliveDark);
+                m.Line(78 + recoil, 21, 93 + recoil, 14, Pal.OliveDark, 2);       // aim: slight up tilt
+                m.R(93 + recoil, 12, 3, 3, Pal.OliveDark);
             }
             if (state == 2)
             {
                 // muzzle flash + "PENG!" sign
                 m.Line(95, 12, 99, 8, Pal.WoodDark, 1);
-                int flipX = 99;
-                int flipY = 0;
+                int signX = 99;
+                int signY = 0;
                 // The sign is placed after the barrel tip at y 0..8 and sits inside the 140 px
                 // canvas.
-                m.R(flipX, flipY, 25, 9, Pal.White);
-                m.R(flipX, flipY, 25, 1, Pal.FlagRed);
-                m.R(flipX, flipY + 8, 25, 1, Pal.FlagRed);
-                m.Text(flipX + 3, flipY + 2, "PENG!", Pal.FlagRed);
+                m.R(signX, signY, 25, 9, Pal.White);
+                m.R(signX, signY, 25, 1, Pal.FlagRed);
+                m.R(signX, signY + 8, 25, 1, Pal.FlagRed);
+                m.Text(signX + 3, signY + 2, "PENG!", Pal.FlagRed);
             }
             m.C.Outline(Pal.Outline);
             // Pivot at the bottom of the hull centre.

@@ -224,7 +224,7 @@ public static class WorkerSprites
     {
         // dx and dy shift the whole head; the face points right, so +x is the face side and -x the
         // back of the head.
-        int ax = 10 + dx, ay = dy;
+        int ax = Cx + dx, ay = dy;
         c.Rect(ax - 2, ay + 7, 5, 3, k.Skin);
         c.Rect(ax - 1, ay + 10, 4, 1, k.Skin);
         c.Set(ax + 3, ay + 9, k.Skin);           // jaw corner, near cheek
@@ -254,7 +254,7 @@ public static class WorkerSprites
 
     private static void TorsoSide(SpriteCanvas c, WorkerLook k, int dx, int dy)
     {
-        int ax = 10 + dx, ay = dy;
+        int ax = Cx + dx, ay = dy;
         c.Rect(ax - 2, ay + 11, 5, 5, k.Vest);
         c.Rect(ax - 2, ay + 11, 1, 5, k.VestShade);   // back side
         c.Rect(ax - 1, ay + 13, 4, 1, Pal.Rgb(0xF4F1C0)); // reflective band
@@ -319,10 +319,10 @@ public static class WorkerSprites
     {
         // Fleeing takes longer strides.
         int spread = flee ? 4 : 3;
-        // Stride offsets per frame; frames 1 and 3 have both feet under the body. far and near
-        // mirror each other so the legs swap every two frames.
-        int[] far = { spread, 0, -2, 0 };
-        int[] near = { -2, 0, spread, 0 };
+        // Stride offsets per frame; frames 1 and 3 have both feet under the body. frontStride and
+        // backStride mirror each other so the legs swap every two frames.
+        int[] frontStride = { spread, 0, -2, 0 };
+        int[] backStride = { -2, 0, spread, 0 };
         // Odd frames are passing frames, raised one pixel; those same frames lift the feet to row
         // 21.
         int bob = (f % 2 == 1) ? -1 : 0;
@@ -334,11 +334,11 @@ public static class WorkerSprites
             Arm(c, k, 9, 12 + bob, 6, 6 + bob + (f % 2), back: true);
         else if (carry == CarryKind.None)
             // Back arm swings against the stride.
-            Arm(c, k, 9, 12 + bob, 9 - System.Math.Sign(near[f]) * 2, 15 + bob, back: true);
+            Arm(c, k, 9, 12 + bob, 9 - System.Math.Sign(backStride[f]) * 2, 15 + bob, back: true);
 
-        // Names cross over: the back leg follows near[], the front leg far[], so the legs move
-        // opposite to the arms that use the same arrays.
-        int farX = 8 + near[f], nearX = 10 + far[f];
+        // The back leg follows backStride[], the front leg frontStride[], so the legs move opposite
+        // to the arms that use the same arrays.
+        int farX = 8 + backStride[f], nearX = 10 + frontStride[f];
         Leg(c, k, 8, 17 + bob, farX, f % 2 == 1 ? 21 : PivotY, back: true);
         Leg(c, k, 10, 17 + bob, nearX - 1, f % 2 == 1 ? 21 : PivotY, back: false);
         TorsoSide(c, k, swing, bob);
@@ -357,7 +357,7 @@ public static class WorkerSprites
             CarryItem(c, carry, 0, bob);
             Arm(c, k, 10, 12 + bob, 13, 12 + bob, back: false);
         }
-        else Arm(c, k, 10, 12 + bob, 10 + System.Math.Sign(far[f]) * 2, 15 + bob, back: false);
+        else Arm(c, k, 10, 12 + bob, 10 + System.Math.Sign(frontStride[f]) * 2, 15 + bob, back: false);
     }
 
     // What a worker holds, drawn at the level of the arm that holds it.
@@ -513,22 +513,22 @@ public static class WorkerSprites
     // load rides on the back.
     private static void Climb(SpriteCanvas c, WorkerLook k, int f, CarryKind carry)
     {
-        int hx = 10;
+        int hx = Cx;
         // Lifts of 0 or 2 rows alternate between the sides, so the legs and hands on a side move
         // together.
-        int nearR = f == 0 ? 0 : 2, farR = f == 0 ? 2 : 0;
-        c.Line(hx - 2, 17, hx - 2, 20 - nearR, k.Pants, 2);
-        c.Rect(hx - 3, 21 - nearR, 3, 2, Pal.Rgb(0x5B3A26));
-        c.Line(hx + 1, 17, hx + 1, 20 - farR, k.Pants, 2);
-        c.Rect(hx + 1, 21 - farR, 3, 2, Pal.Rgb(0x5B3A26));
+        int leftLift = f == 0 ? 0 : 2, rightLift = f == 0 ? 2 : 0;
+        c.Line(hx - 2, 17, hx - 2, 20 - leftLift, k.Pants, 2);
+        c.Rect(hx - 3, 21 - leftLift, 3, 2, Pal.Rgb(0x5B3A26));
+        c.Line(hx + 1, 17, hx + 1, 20 - rightLift, k.Pants, 2);
+        c.Rect(hx + 1, 21 - rightLift, 3, 2, Pal.Rgb(0x5B3A26));
         c.Rect(hx - 2, 11, 5, 5, k.Vest);
         c.Line(hx - 2, 11, hx + 2, 15, Pal.Rgb(0xF4F1C0), 1); // crossed bands
         c.Line(hx + 2, 11, hx - 2, 15, Pal.Rgb(0xF4F1C0), 1);
         c.Rect(hx - 2, 16, 5, 1, Pal.Rgb(0x4A3020));
-        c.Line(hx - 3, 12, hx - 4, 6 + nearR, k.Shirt, 1);
-        c.Rect(hx - 5, 5 + nearR, 2, 2, k.Skin);
-        c.Line(hx + 3, 12, hx + 4, 6 + farR, k.Shirt, 1);
-        c.Rect(hx + 4, 5 + farR, 2, 2, k.Skin);
+        c.Line(hx - 3, 12, hx - 4, 6 + leftLift, k.Shirt, 1);
+        c.Rect(hx - 5, 5 + leftLift, 2, 2, k.Skin);
+        c.Line(hx + 3, 12, hx + 4, 6 + rightLift, k.Shirt, 1);
+        c.Rect(hx + 4, 5 + rightLift, 2, 2, k.Skin);
         c.Rect(hx - 2, 7, 5, 3, k.Hair);
         c.Rect(hx - 1, 10, 3, 1, k.Skin);
         c.Set(hx - 3, 8, k.Skin); c.Set(hx + 3, 8, k.Skin); // ears past the head
