@@ -140,20 +140,19 @@ public sealed class DebrisSystem
             if (d.X < ext) { d.X = ext; d.Vx = Math.Abs(d.Vx) * 0.4; }
             if (d.X > worldWidth - ext) { d.X = worldWidth - ext; d.Vx = -Math.Abs(d.Vx) * 0.4; }
 
-            double ext2 = d.VerticalExtent;
-            double bottom = d.Y - ext2;
+            double bottom = d.Y - d.VerticalExtent;
 
             // falling: collide with floor tops it crosses this step
             if (d.Vy < 0)
             {
                 // Floors are 24 units apart. For example, a bottom moving from 50 to 20 checks
                 // level 2 (48) and stops at level 1 (24).
-                int topFloor = (int)Math.Floor(prevBottom / 24.0);
-                int bottomFloor = (int)Math.Ceiling(bottom / 24.0);
+                int topFloor = (int)Math.Floor(prevBottom / GridSpec.StoryHeight);
+                int bottomFloor = (int)Math.Ceiling(bottom / GridSpec.StoryHeight);
                 bool stopped = false;
                 for (int level = Math.Min(topFloor, b.Grid.MaxLevel); level >= Math.Max(1, bottomFloor) && !stopped; level--)
                 {
-                    double surface = level * 24;
+                    double surface = level * GridSpec.StoryHeight;
                     if (surface > prevBottom + 0.01 || surface < bottom - 0.01) continue;
                     var part = b.FloorAt(b.Grid.BayAt(d.X), level);
                     if (part == null) continue;
@@ -183,8 +182,7 @@ public sealed class DebrisSystem
 
     private void Bounce(Debris d, double surface, Part? onFloor)
     {
-        double ext = d.VerticalExtent;
-        d.Y = surface + ext;
+        d.Y = surface + d.VerticalExtent;
         // Impacts slower than 45 settle. A faster impact bounces with 28% of its speed, so a piece
         // at 100 rebounds at 28 and settles on the next landing.
         if (Math.Abs(d.Vy) < 45 || d.IsShard)

@@ -21,20 +21,20 @@ public sealed class ParticleSystem
 {
     public const int Capacity = 700;
 
-    private readonly Particle[] _p = new Particle[Capacity];
+    private readonly Particle[] _particles = new Particle[Capacity];
     private int _next;
     public int ActiveCount { get; private set; }
 
     /// <summary>
     /// All slots are exposed, including dead ones; callers must check Alive.
     /// </summary>
-    public ReadOnlySpan<Particle> All => _p;
+    public ReadOnlySpan<Particle> All => _particles;
 
     public void Emit(ParticleKind kind, double x, double y, double vx, double vy, double life, int size, Rng rng)
     {
         // When the buffer is full, the oldest slot is overwritten, even if that particle is still
         // alive.
-        ref var p = ref _p[_next];
+        ref var p = ref _particles[_next];
         p.Kind = kind;
         p.X = x;
         p.Y = y;
@@ -65,7 +65,7 @@ public sealed class ParticleSystem
         int active = 0;
         for (int i = 0; i < Capacity; i++)
         {
-            ref var p = ref _p[i];
+            ref var p = ref _particles[i];
             // Dead slots are skipped, so a cleared or never-used slot costs only this check.
             if (p.Life <= 0) continue;
             p.Life -= dt;
@@ -115,7 +115,7 @@ public sealed class ParticleSystem
 
     public void Clear()
     {
-        Array.Clear(_p);
+        Array.Clear(_particles);
         ActiveCount = 0;
     }
 }

@@ -42,7 +42,7 @@ public sealed class Job
     public bool Reckless { get; set; }
 
     // Standing position the worker will occupy while doing the job.
-    internal (int Level, double X, int Span)? Spot;
+    internal (int Level, double X, int Facing)? Spot;
 
     /// <summary>
     /// -1 marks a Spot never computed; compared against the building version to tell when Spot is

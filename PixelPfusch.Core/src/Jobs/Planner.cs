@@ -57,10 +57,10 @@ public sealed class Planner
         int i0 = i0Max > i0Min ? rng.Range(i0Min + (i0Max - i0Min) / 4, i0Max - (i0Max - i0Min) / 4) : Math.Max(1, (bays - depth) / 2);
         if (signX is double sx) { var b = G.BayAt(sx); if (b >= i0 - 2 && b <= i0 + depth + 2) i0 = b < bays / 2 ? Math.Min(i0Max, b + 4) : Math.Max(i0Min, b - depth - 4); }
         int side = rng.Sign();
-        double bx0 = side < 0 ? G.X(i0) - 48 : G.X(i0 + depth) + 48;
-        double bx1 = side < 0 ? G.X(i0 + depth) + 56 : G.X(i0) - 56;
-        _s.DepotX = Math.Clamp(bx0, 14, G.WorldWidth - 14);
-        _s.ContainerX = Math.Clamp(bx1, 16, G.WorldWidth - 16);
+        double depotX = side < 0 ? G.X(i0) - 48 : G.X(i0 + depth) + 48;
+        double containerX = side < 0 ? G.X(i0 + depth) + 56 : G.X(i0) - 56;
+        _s.DepotX = Math.Clamp(depotX, 14, G.WorldWidth - 14);
+        _s.ContainerX = Math.Clamp(containerX, 16, G.WorldWidth - 16);
         Reserve(_s.DepotX);
         Reserve(_s.ContainerX);
         if (signX is double sx2) Reserve(sx2);
@@ -317,7 +317,7 @@ public sealed class Planner
 
     // ------------------------------------------------------------ spots
 
-    public (int lv, double x, int f)? WorkSpot(Job j, Worker w)
+    public (int lv, double x, int facing)? WorkSpot(Job j, Worker w)
     {
         var nav = _s.Nav;
         // The spot is cached until the nav graph's building version changes.
@@ -328,7 +328,7 @@ public sealed class Planner
         return j.Spot;
     }
 
-    private (int lv, double x, int f)? FindSpot(Job j, int fromLevel, double fromX)
+    private (int lv, double x, int facing)? FindSpot(Job j, int fromLevel, double fromX)
     {
         var nav = _s.Nav;
         // A level difference weighs like 100 units of distance, so spots on the worker's own level
@@ -339,26 +339,26 @@ public sealed class Planner
         return null;
     }
 
-    private List<(int lv, double x, int f)> Candidates(Job j)
+    private List<(int lv, double x, int facing)> Candidates(Job j)
     {
-        var l = new List<(int lv, double x, int f)>();
+        var spots = new List<(int lv, double x, int facing)>();
         double W = G.WorldWidth;
         // Candidates off the world edge (3 units) or below the ground are dropped silently, so the
         // list can be empty.
-        void A(int lv, double x, int f) { if (lv >= 0 && x > 3 && x < W - 3) l.Add((lv, x, f)); }
+        void AddSpot(int lv, double x, int facing) { if (lv >= 0 && x > 3 && x < W - 3) spots.Add((lv, x, facing)); }
         void Member(PartKind k, int mi, int mj, int mi2, int mj2)
         {
             switch (k)
             {
                 // The third value is the facing direction: +1 when the worker stands left of the
                 // work, -1 when right.
-                case PartKind.Column: A(mj, G.X(mi) - 5, 1); A(mj, G.X(mi) + 5, -1); break;
+                case PartKind.Column: AddSpot(mj, G.X(mi) - 5, 1); AddSpot(mj, G.X(mi) + 5, -1); break;
                 case PartKind.Floor:
                     {
                         int fa = Math.Min(mi, mi2);
-                        A(mj - 1, G.BayCenter(fa) - 3, 1); A(mj - 1, G.BayCenter(fa) + 3, -1);
-                        A(mj - 1, G.X(fa) - 4, 1); A(mj - 1, G.X(fa + 1) + 4, -1);
-                        A(mj, G.X(fa) - 4, 1); A(mj, G.X(fa + 1) + 4, -1); A(mj, G.BayCenter(fa), 1); break;
+                        AddSpot(mj - 1, G.BayCenter(fa) - 3, 1); AddSpot(mj - 1, G.BayCenter(fa) + 3, -1);
+                        AddSpot(mj - 1, G.X(fa) - 4, 1); AddSpot(mj - 1, G.X(fa + 1) + 4, -1);
+                        AddSpot(mj, G.X(fa) - 4, 1); AddSpot(mj, G.X(fa + 1) + 4, -1); AddSpot(mj, G.BayCenter(fa), 1); break;
                     }
                 default:
                     {
@@ -368,8 +368,8 @@ public sealed class Planner
                         int nLo = mj <= mj2 ? mi : mi2, nHi = mj <= mj2 ? mi2 : mi;
                         int fc = nHi >= nLo ? 1 : -1;
                         double cx = (G.X(nLo) + G.X(nHi)) / 2;
-                        A(lo, cx, fc); A(lo, G.X(nLo) - 5 * fc, fc); A(lo, G.X(nHi) + 5 * fc, -fc);
-                        A(lo + 1, cx + 3, -fc);
+                        AddSpot(lo, cx, fc); AddSpot(lo, G.X(nLo) - 5 * fc, fc); AddSpot(lo, G.X(nHi) + 5 * fc, -fc);
+                        AddSpot(lo + 1, cx + 3, -fc);
                         break;
                     }
             }
@@ -378,15 +378,15 @@ public sealed class Planner
         {
             case JobKind.Build:
                 var s = j.Spec;
-                if (s.Kind == PartKind.Foundation) { A(0, G.X(s.I) - 6, 1); A(0, G.X(s.I) + 6, -1); }
+                if (s.Kind == PartKind.Foundation) { AddSpot(0, G.X(s.I) - 6, 1); AddSpot(0, G.X(s.I) + 6, -1); }
                 else if (s.IsMember) Member(s.Kind, s.I, s.J, s.I2, s.J2);
                 else
                 {
                     // The fixture center assumes 16 units per span, so a one-wide fixture at node
                     // i is centered at X(i) + 8.
-                    double cx = G.X(s.I) + s.Span * 16 / 2.0;
-                    if (s.Kind == PartKind.Ladder) { A(s.J, cx - 5, 1); A(s.J, cx + 5, -1); }
-                    else { A(s.J, cx - 4, 1); A(s.J, cx + 4, -1); A(s.J, cx - 10, 1); A(s.J, cx + 10, -1); }
+                    double cx = G.X(s.I) + s.Span * GridSpec.BayWidth / 2.0;
+                    if (s.Kind == PartKind.Ladder) { AddSpot(s.J, cx - 5, 1); AddSpot(s.J, cx + 5, -1); }
+                    else { AddSpot(s.J, cx - 4, 1); AddSpot(s.J, cx + 4, -1); AddSpot(s.J, cx - 10, 1); AddSpot(s.J, cx + 10, -1); }
                 }
                 break;
             case JobKind.Repair:
@@ -399,12 +399,12 @@ public sealed class Planner
                 break;
             case JobKind.Cleanup:
                 var dp = j.Pieces?.FirstOrDefault(p => p.Resting && _s.Debris.Pieces.Contains(p));
-                if (dp != null) { int lv = dp.RestingOn?.J ?? 0; A(lv, dp.X - 5, 1); A(lv, dp.X + 5, -1); A(lv, dp.X, 1); }
+                if (dp != null) { int lv = dp.RestingOn?.J ?? 0; AddSpot(lv, dp.X - 5, 1); AddSpot(lv, dp.X + 5, -1); AddSpot(lv, dp.X, 1); }
                 break;
             case JobKind.PlaceSign: case JobKind.Scaffold:
-                A(0, j.X - 6, 1); A(0, j.X + 6, -1); break;
+                AddSpot(0, j.X - 6, 1); AddSpot(0, j.X + 6, -1); break;
         }
-        return l;
+        return spots;
     }
 
     // ------------------------------------------------------------ access
@@ -446,9 +446,9 @@ public sealed class Planner
             for (int i = G.BayAt(a + 1); G.X(i) < b - 1; i++)
             {
                 var ladder = PartSpec.Fixture(PartKind.Ladder, i, s - 1, 1);
-                double top = G.BayCenter(i);
-                int kup = nav.SpanIndex(s - 1, top);
-                if (kup < 0 || !reach.Contains((s - 1, kup))) continue;
+                double ladderX = G.BayCenter(i);
+                int lowerSpan = nav.SpanIndex(s - 1, ladderX);
+                if (lowerSpan < 0 || !reach.Contains((s - 1, lowerSpan))) continue;
                 // If a matching ladder job already exists, access is in progress and no scaffold
                 // is added either.
                 if (!B.CanPlace(ladder) || HasBuildJob(ladder)) { if (HasBuildJob(ladder)) return; continue; } // schon geplant
@@ -459,15 +459,15 @@ public sealed class Planner
         // 2) Sonst ein Gerüst an der Kante der Ebene aufstellen (höchstens 4 gleichzeitig).
         if (_s.Scaffolds.Count >= 4 || PendingPrefix("help-scaffold")) return;
         var (xa, xb) = nav.Spans(level)[k0];
-        double gapCenter = _s.BuildingCenterX();
+        double buildingCenter = _s.BuildingCenterX();
         // The scaffold goes on the span edge farther from the building center, 4 units inside the
         // span.
-        double ladderX = Math.Abs(xa - gapCenter) > Math.Abs(xb - gapCenter) ? xa + 4 : xb - 4;
+        double scaffoldX = Math.Abs(xa - buildingCenter) > Math.Abs(xb - buildingCenter) ? xa + 4 : xb - 4;
         _jobs.Add(new Job
         {
             Id = _nextJobId++,
             Kind = JobKind.Scaffold,
-            X = ladderX,
+            X = scaffoldX,
             Spec = new PartSpec(PartKind.Ladder, 0, level, 0, 0, 1, 0), // J = Zielebene des Gerüsts
             Priority = 88, Project = "help-scaffold", CreatedAt = _s.Time,
         });
@@ -647,7 +647,7 @@ public sealed class Planner
         if (edge < 0) return;
         int len = heavy ? rng.Range(2, 3) : 1 + rng.Next(1 + (int)(3 * risk));
         string project = $"cant{t.Id}:{lv}";
-        var ibs = new List<int>();
+        var bays = new List<int>();
         for (int k = 0; k < len; k++)
         {
             int i = side > 0 ? edge + k : edge - 1 - k;
@@ -656,28 +656,28 @@ public sealed class Planner
             // The cantilever stops one node short of another tower's base, so it never grows into
             // a neighbour.
             if (Towers.Any(o => o != t && i >= o.BaseI0 - 1 && i <= o.BaseI1)) break; // Nicht in den Nachbarn ragen
-            ibs.Add(i);
+            bays.Add(i);
         }
-        if (ibs.Count == 0) return;
+        if (bays.Count == 0) return;
         double prio = 40 - lv * 0.5;
         // Priority falls by one per bay outward, so bays nearer the tower are built first.
-        foreach (var i in ibs) Add(PartSpec.Floor(i, lv), prio--, project);
+        foreach (var i in bays) Add(PartSpec.Floor(i, lv), prio--, project);
         // Halterung an der Fußseite (wenn eine Stütze dort existiert oder Fundament ist)
         if (risk < 0.45 && B.NodeExists(edge, lv - 1) && (lv - 1 > 0 || B.HasFoundation(edge)))
             Add(PartSpec.Brace(edge, lv - 1, edge + side), prio - 1, project);
         // Deko am Ende
-        int end = ibs[^1];
+        int end = bays[^1];
         if (heavy)
         {
-            var dk = rng.Weighted(new List<(PartKind, double)> { (PartKind.Garden, Allow(PartKind.Garden) ? 3.0 : 0), (PartKind.Tank, Allow(PartKind.Tank) ? 2.0 * risk : 0), (PartKind.Pool, Allow(PartKind.Pool) ? 1.5 * risk : 0), (PartKind.Sign, Allow(PartKind.Sign) ? 1 : 0), (PartKind.Window, 0.01) });
+            var deco = rng.Weighted(new List<(PartKind, double)> { (PartKind.Garden, Allow(PartKind.Garden) ? 3.0 : 0), (PartKind.Tank, Allow(PartKind.Tank) ? 2.0 * risk : 0), (PartKind.Pool, Allow(PartKind.Pool) ? 1.5 * risk : 0), (PartKind.Sign, Allow(PartKind.Sign) ? 1 : 0), (PartKind.Window, 0.01) });
             // Window has weight 0.01 so the weighted pick never has only zero weights; choosing it
             // means no decoration.
-            if (dk == PartKind.Window) return;
-            int wdt = dk == PartKind.Pool ? 2 : 1; // Pool füllt zwei Nischen
+            if (deco == PartKind.Window) return;
+            int width = deco == PartKind.Pool ? 2 : 1; // Pool füllt zwei Nischen
             // A two-wide pool on the right side starts one node inward, so it covers the last two
             // cantilever bays.
-            int fixI = side > 0 ? end - wdt + 1 : end;
-            if (lv < G.MaxLevel) Add(PartSpec.Fixture(dk, Math.Min(fixI, end), lv, wdt), prio - 2, project);
+            int fixI = side > 0 ? end - width + 1 : end;
+            if (lv < G.MaxLevel) Add(PartSpec.Fixture(deco, Math.Min(fixI, end), lv, width), prio - 2, project);
         }
         else if (rng.Chance(0.35) && lv < G.MaxLevel && Allow(PartKind.Sign)) Add(PartSpec.Fixture(PartKind.Sign, end, lv, 1), prio - 2, project);
     }
@@ -712,25 +712,25 @@ public sealed class Planner
         var towers = Towers.OrderBy(t => t.BaseI0).ToList();
         for (int n = 0; n + 1 < towers.Count; n++)
         {
-            var A = towers[n]; var Bt = towers[n + 1];
-            int l = Math.Min(A.Top, Bt.Top);
+            var left = towers[n]; var right = towers[n + 1];
+            int l = Math.Min(left.Top, right.Top);
             for (int lv = l; lv >= 2; lv--)
             {
-                int aR = Enumerable.Range(A.I0, A.I1 - A.I0 + 1).Where(i => B.NodeExists(i, lv)).DefaultIfEmpty(-1).Max();
-                int bL = Enumerable.Range(Bt.I0, Bt.I1 - Bt.I0 + 1).Where(i => B.NodeExists(i, lv)).DefaultIfEmpty(-1).Min();
+                int aR = Enumerable.Range(left.I0, left.I1 - left.I0 + 1).Where(i => B.NodeExists(i, lv)).DefaultIfEmpty(-1).Max();
+                int bL = Enumerable.Range(right.I0, right.I1 - right.I0 + 1).Where(i => B.NodeExists(i, lv)).DefaultIfEmpty(-1).Min();
                 // Only gaps of up to 2 + 3·Risk nodes are bridged: 2 at Risk 0, 6 at Risk 1.6;
                 // bridges stand on level 2 or higher.
                 if (aR < 0 || bL < 0 || bL <= aR || bL - aR > 2 + (int)(3 * Risk)) continue;
                 bool exists = true; for (int i = aR; i < bL; i++) if (B.FloorAt(i, lv) == null) exists = false;
                 if (exists) continue;
-                var pr = $"bridge{A.Id}-{Bt.Id}:{lv}";
+                var project = $"bridge{left.Id}-{right.Id}:{lv}";
                 int ql = aR, qr = bL - 1; double prio = 38;
                 // The bridge is filled from both ends toward the middle, with the ends at higher
                 // priority, so each half starts from a supporting tower.
                 while (ql <= qr)
                 {
-                    if (B.FloorAt(ql, lv) == null) Add(PartSpec.Floor(ql, lv), prio, pr);
-                    if (qr != ql && B.FloorAt(qr, lv) == null) Add(PartSpec.Floor(qr, lv), prio, pr);
+                    if (B.FloorAt(ql, lv) == null) Add(PartSpec.Floor(ql, lv), prio, project);
+                    if (qr != ql && B.FloorAt(qr, lv) == null) Add(PartSpec.Floor(qr, lv), prio, project);
                     ql++; qr--; prio--;
                 }
                 return;

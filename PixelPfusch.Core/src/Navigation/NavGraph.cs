@@ -184,7 +184,7 @@ public sealed class NavGraph
                     ClimbLink l = u.Link;
                     // Climb cost is height times 24, scaled by 4.0 for ropes and 1.6 otherwise; a
                     // two-level ladder costs 2 * 24 * 1.6 = 76.8 before any penalty.
-                    cost = (l.High - l.Low) * 24 * (l.Kind == LinkKind.Rope ? 4.0 : 1.6) +
+                    cost = (l.High - l.Low) * GridSpec.StoryHeight * (l.Kind == LinkKind.Rope ? 4.0 : 1.6) +
                            (penalty?.Invoke(l) ?? 0);
                 }
                 else

@@ -45,6 +45,6 @@ public sealed class GridSpec
     public bool ValidBay(int i, int j) => i >= 0 && i < Bays && j >= 0 && j <= MaxLevel;
 
     /// <summary>The bay under a worker's x position.</summary>
-    public int BayAt(double x) => (int)Math.Floor((x - X0) / (double)BayWidth);
-    public int NearestNode(double x) => (int)Math.Round((x - X0) / (double)BayWidth);
+    public int BayAt(double x) => (int)Math.Floor((x - X0) / BayWidth);
+    public int NearestNode(double x) => (int)Math.Round((x - X0) / BayWidth);
 }

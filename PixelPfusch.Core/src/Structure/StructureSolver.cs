@@ -38,7 +38,7 @@ public static class StructureSolver
         public double M; //bending moment passed on into the node
         public bool Foundation;
         //Neighbor (part, neighbour node)
-        public readonly List<(Part S, Node To)> Edges = new(4);
+        public readonly List<(Part Member, Node To)> Edges = new(4);
     }
 
     /// <summary>
@@ -64,7 +64,7 @@ public static class StructureSolver
         members.AddRange(b.Members);
         var fixtures = new List<Part>(b.Fixtures);
         Part extraPart = null;
-        var foundX = new HashSet<int>(b.FoundationNodes);
+        var foundationNodes = new HashSet<int>(b.FoundationNodes);
 
         if (extra is { } e)
         {
@@ -73,10 +73,10 @@ public static class StructureSolver
            
             if (extraPart.IsMember) members.Add(extraPart); //members list for solving
             else if (extraPart.IsFixture) fixtures.Add(extraPart);
-            else if (e.Kind == PartKind.Foundation) foundX.Add(e.I);
+            else if (e.Kind == PartKind.Foundation) foundationNodes.Add(e.I);
         }
         // Foundation nodes sit on level 0 and seed the path search with distance 0.
-        foreach (int x in foundX) Get(x, 0).Foundation = true;
+        foreach (int i in foundationNodes) Get(i, 0).Foundation = true;
         foreach (var m in members)
         {
             var a = Get(m.I, m.J);
@@ -113,7 +113,7 @@ public static class StructureSolver
             if (!Supported(floor)) return; //floor is floating, it carries nothing
             int i0 = Math.Min(floor.I, floor.I2);
             // Each bay is taken to be 16 units wide, so the lever arm t stays in 0..16.
-            double x0 = g.X(i0), L = 16;
+            double x0 = g.X(i0), L = GridSpec.BayWidth;
             double t = Math.Clamp(x - x0, 0, L);
             // Lever rule: with w 8 and t 4, the left node gets 6 and the right node 2; the span
             // moment is 8*4*12/16 = 24.
@@ -162,7 +162,7 @@ public static class StructureSolver
         //process reachable nodes, farthest from the foundation first
         var order = nodes.Values.Where(n => !double.IsInfinity(n.Dist)).OrderByDescending(n => n.Dist).ThenBy(n => n.Key).ToList();
         r.SupportedNodeCount = order.Count;
-        var out_ = new List<(Part S, Node To, double K)>(4);
+        var outgoing = new List<(Part Member, Node To, double K)>(4);
         foreach (var n in order)                     
         {
             if (n.Foundation)
@@ -172,7 +172,7 @@ public static class StructureSolver
             }
             // A node with no load and no moment has nothing to pass on.
             if (n.F <= 0 && Math.Abs(n.M) < 1e-9) continue;
-            out_.Clear();
+            outgoing.Clear();
             double sumK = 0;
             foreach ((var s, var to) in n.Edges)
             {
@@ -182,11 +182,11 @@ public static class StructureSolver
                 // Damage can take away up to half the stiffness; the 1e-6 keeps sumK above zero
                 // when every link has stiffness 0.
                 double k = PartCatalog.Stiffness(s.Kind) * (1 - 0.5 * s.Damage) + 1e-6;
-                out_.Add((s, to, k));
+                outgoing.Add((s, to, k));
                 sumK += k;
             }
-            if (out_.Count == 0) continue;
-            foreach ((var s, var to, double k) in out_)
+            if (outgoing.Count == 0) continue;
+            foreach ((var s, var to, double k) in outgoing)
             {
                 double share = k / sumK;
                 double axialForce = share * n.F;
@@ -204,14 +204,13 @@ public static class StructureSolver
                 // The next node gets the share before the diagonal factor, so the total load
                 // passed down stays the same.
                 to.F += share * n.F;
-                double dmg = 1 - 0.5 * s.Damage;
-                double fcap = capacityFactor * dmg; //integrity multiplier by damage
+                double fcap = capacityFactor * (1 - 0.5 * s.Damage); //integrity multiplier by damage
                 double ratio = axialForce / (PartCatalog.AxialCapacity(s.Kind, s.Reinforced) * fcap)
                              + Math.Abs(bendMoment) / (PartCatalog.BendCapacity(s.Kind, s.Reinforced) * fcap);
                 r.Ratio[s] = r.Ratio.GetValueOrDefault(s) + ratio;
                 // Moments are turned into a force value by the bay width 16 so they can be summed
                 // with axial forces.
-                r.Force[s] = r.Force.GetValueOrDefault(s) + axialForce + Math.Abs(bendMoment) / 16.0;
+                r.Force[s] = r.Force.GetValueOrDefault(s) + axialForce + Math.Abs(bendMoment) / GridSpec.BayWidth;
             }
         }
         foreach (var m in members) //a column with neither end braced nor on the foundation fails
@@ -221,17 +220,17 @@ public static class StructureSolver
             var nc = nodes[Building.NodeKey(m.I2, m.J2)];
             // An end counts as held when it is on the foundation or has a member that runs
             // sideways.
-            if (hinge(na) || hinge(nc)) continue; 
+            if (Held(na) || Held(nc)) continue; 
             r.Ratio[m] = r.Ratio.GetValueOrDefault(m) + 1.3;
         }
         // Any member whose two ends are in different bays counts here, whether it is a floor or a
         // diagonal.
-        bool hinge(Node n) => n.Foundation || n.Edges.Any(e => e.S.I != e.S.I2);
+        bool Held(Node n) => n.Foundation || n.Edges.Any(e => e.Member.I != e.Member.I2);
         foreach (var (floor, moment) in spanMoment)
         {
-            double dmg = capacityFactor * (1 - 0.5 * floor.Damage);
-            r.Ratio[floor] = r.Ratio.GetValueOrDefault(floor) + moment / (PartCatalog.BendCapacity(floor.Kind, floor.Reinforced) * dmg);
-            r.Force[floor] = r.Force.GetValueOrDefault(floor) + moment / 16.0;
+            double fcap = capacityFactor * (1 - 0.5 * floor.Damage);
+            r.Ratio[floor] = r.Ratio.GetValueOrDefault(floor) + moment / (PartCatalog.BendCapacity(floor.Kind, floor.Reinforced) * fcap);
+            r.Force[floor] = r.Force.GetValueOrDefault(floor) + moment / GridSpec.BayWidth;
         }
         r.TotalLoad = total;
         foreach (var kv in r.Ratio)
