@@ -13,7 +13,7 @@ public readonly record struct ArtRect(int X, int Y, int W, int H);
 /// </summary>
 public sealed class ArtCompositor
 {
-    private const int TileArt = 16;
+    private const int TileArt = FrameBuffer.Tile;
 
     public int Width { get; }
     public int Height { get; }
@@ -49,9 +49,9 @@ public sealed class ArtCompositor
         bool full = _full;
         int tiles = bd.TilesX, rows = bd.TilesY;
         // Per-tile scene dirt is usable only when the scene shares the backdrop's tile grid.
-        bool sceneDirty = scene != null && scene.TilesX == tiles && scene.TilesY == rows;
+        bool sceneTilesMatch = scene != null && scene.TilesX == tiles && scene.TilesY == rows;
         // A scene with another tile layout only reports its dirty rectangle.
-        if (!full && !sceneDirty && scene != null)
+        if (!full && !sceneTilesMatch && scene != null)
         {
             var (sx, sy, sw, sh) = scene.DirtyRect;
             if (sw > 0 && sh > 0)
@@ -70,7 +70,7 @@ public sealed class ArtCompositor
             // Runs one column past the end so a run reaching the right edge is closed.
             for (int bx = 0; bx <= tiles; bx++)
             {
-                bool dirty = bx < tiles && (full || bd.DirtyTiles[by * tiles + bx] || (sceneDirty && scene!.TileDirty(by * tiles + bx)));
+                bool dirty = bx < tiles && (full || bd.DirtyTiles[by * tiles + bx] || (sceneTilesMatch && scene!.TileDirty(by * tiles + bx)));
                 if (dirty) { if (start < 0) start = bx; continue; }
                 if (start < 0) continue;
                 int x = start * TileArt, y = by * TileArt;

@@ -48,8 +48,8 @@ public sealed class GameScene
     {
         if (_sim == null || simSeconds <= 0) return;
         double goal = _sim.Time + simSeconds;
-        double give = goal + 600;
-        while (_sim.Time < goal || (_sim.Phase != RoundPhase.Building && _sim.Time < give)) _sim.Step();
+        double giveUpAt = goal + 600;
+        while (_sim.Time < goal || (_sim.Phase != RoundPhase.Building && _sim.Time < giveUpAt)) _sim.Step();
     }
 
     /// <summary>Fixed-step update, capped so a slow frame cannot pile up steps.</summary>
@@ -74,9 +74,9 @@ public sealed class GameScene
             var last = _sim.History[^1];
             // Only logs when the newest history entry's round changes, so each round is logged
             // once.
-            if (last.Round != _loggedRounds)
+            if (last.Round != _lastLoggedRound)
             {
-                _loggedRounds = last.Round;
+                _lastLoggedRound = last.Round;
                 AppLog.Info($"round {last.Round} ended: {last.EndReason}, {last.Duration / 60:0.0} min, " +
                             $"parts {last.PartsBuilt}, breaks {last.Breaks}, max level {last.MaxLevelReached}, " +
                             $"pokes {last.Pokes}, visitors {last.Visitors}");
@@ -94,5 +94,5 @@ public sealed class GameScene
     private double _accumulator;
     private int _seed;
     private int _workers = 6;
-    private int _loggedRounds;
+    private int _lastLoggedRound;
 }

@@ -15,21 +15,21 @@ internal class Program
         Console.OutputEncoding = System.Text.Encoding.UTF8;
         // XSCREENSAVER_WINDOW is passed in so the -root mode can pick up the window a screensaver
         // host hands over.
-        var args2 = SaverOptions.Parse(args, Environment.GetEnvironmentVariable("XSCREENSAVER_WINDOW"));
-        if (args2.Help)
+        var options = SaverOptions.Parse(args, Environment.GetEnvironmentVariable("XSCREENSAVER_WINDOW"));
+        if (options.Help)
         {
             Console.WriteLine(Usage);
             return 0;
         }
         // A parse error exits with code 2 after printing the error and usage, separate from code 1
         // used for runtime failures.
-        if (args2.Error is not null)
+        if (options.Error is not null)
         {
-            Console.Error.WriteLine(args2.Error);
+            Console.Error.WriteLine(options.Error);
             Console.Error.WriteLine(Usage);
             return 2;
         }
-        if (args2.ShowConfig)
+        if (options.ShowConfig)
         {
             // Saving the loaded settings creates the file with its current values, so the printed
             // path exists for editing.
@@ -39,13 +39,13 @@ internal class Program
         }
         // Command-line overrides are applied on top of the stored settings and only affect this
         // start.
-        var settings = args2.Apply(ScreensaverSettings.Load());
+        var settings = options.Apply(ScreensaverSettings.Load());
         AppLog.Info($"PixelPfusch screensaver starting on {Environment.OSVersion} (args: {string.Join(' ', args)})");
         try
         {
             // Dispose tears down windows, shows the cursor again and quits SDL even when Run
             // throws.
-            using var saver = new SdlSaver(args2, settings);
+            using var saver = new SdlSaver(options, settings);
             return saver.Run();
         }
         catch (Exception e)

@@ -1,11 +1,10 @@
 using System.Threading;
 using PixelPfusch.App.Screensaver;
 using PixelPfusch.Host;
-using WinApp = System.Windows.Application;
 
 namespace PixelPfusch.App;
 
-public partial class App : WinApp
+public partial class App : System.Windows.Application
 {
     /// <summary>Second instances find this and exit (only one live saver).</summary>
     public const string ScreensaverMutexName = "PixelPfusch.Screensaver.v1";
@@ -17,9 +16,9 @@ public partial class App : WinApp
     {
         // A trailing "--events" with no path after it is ignored, and the event file stays unset.
         var args = e.Args;
-        var ei = System.Array.IndexOf(args, "--events");
-        if (ei >= 0 && ei + 1 < args.Length)
-            AppLog.EventFile = args[ei + 1];
+        var eventsIndex = System.Array.IndexOf(args, "--events");
+        if (eventsIndex >= 0 && eventsIndex + 1 < args.Length)
+            AppLog.EventFile = args[eventsIndex + 1];
 
         // Every unhandled UI exception is logged and marked handled so the saver keeps running.
         DispatcherUnhandledException += (_, ex) =>
@@ -28,19 +27,19 @@ public partial class App : WinApp
             ex.Handled = true;
         };
 
-        var saver = ScreensaverArgs.Parse(args);
-        AppLog.Info($"screensaver mode {saver.Mode} window={saver.Window} (args: {string.Join(' ', args)})");
+        var saverArgs = ScreensaverArgs.Parse(args);
+        AppLog.Info($"screensaver mode {saverArgs.Mode} window={saverArgs.Window} (args: {string.Join(' ', args)})");
         var settings = ScreensaverSettings.Load();
 
-        if (saver.Mode == ScreensaverMode.Configure)
+        if (saverArgs.Mode == ScreensaverMode.Configure)
         {
             // Configure gets its own modal window.
-            new ScreensaverSettingsWindow(settings, saver.Window).ShowDialog();
+            new ScreensaverSettingsWindow(settings, saverArgs.Window).ShowDialog();
             // Configure mode never creates a host, so the process ends once the dialog closes.
             Shutdown();
             return;
         }
-        if (saver.Mode == ScreensaverMode.Show)
+        if (saverArgs.Mode == ScreensaverMode.Show)
         {
             // Only Show mode takes the mutex. Preview and Configure instances can run alongside a
             // full-screen saver.
@@ -54,7 +53,7 @@ public partial class App : WinApp
             }
         }
 
-        _screensaver = new ScreensaverHost(saver, settings);
+        _screensaver = new ScreensaverHost(saverArgs, settings);
         _screensaver.Start();
     }
 

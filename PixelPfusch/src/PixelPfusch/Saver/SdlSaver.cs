@@ -113,17 +113,17 @@ internal sealed class SdlSaver : IDisposable
 
     private void Init()
     {
-        SDL_SetHint((Utf8String)SDL_HINT_APP_NAME, "PixelPfusch");
+        SDL_SetHint(SDL_HINT_APP_NAME, "PixelPfusch");
         // Disables macOS fullscreen Spaces so each monitor gets its own borderless fullscreen
         // window.
-        SDL_SetHint((Utf8String)SDL_HINT_VIDEO_MAC_FULLSCREEN_SPACES, "0"); // eigener randloser Vollbildschirm je Monitor
-        SDL_SetHint((Utf8String)SDL_HINT_VIDEO_ALLOW_SCREENSAVER, "1");
+        SDL_SetHint(SDL_HINT_VIDEO_MAC_FULLSCREEN_SPACES, "0"); // eigener randloser Vollbildschirm je Monitor
+        SDL_SetHint(SDL_HINT_VIDEO_ALLOW_SCREENSAVER, "1");
         if (_options.Mode == SaverMode.Embedded)
         {
-            SDL_SetHint((Utf8String)SDL_HINT_VIDEO_DRIVER, "x11");
+            SDL_SetHint(SDL_HINT_VIDEO_DRIVER, "x11");
             // Input is not read from the external window, so mouse and keyboard stay with this
             // process.
-            SDL_SetHint((Utf8String)SDL_HINT_VIDEO_X11_EXTERNAL_WINDOW_INPUT, "0"); // unsere Maus/Tastatur bleiben unsere
+            SDL_SetHint(SDL_HINT_VIDEO_X11_EXTERNAL_WINDOW_INPUT, "0"); // unsere Maus/Tastatur bleiben unsere
         }
         if (!SDL_Init(SDL_InitFlags.SDL_INIT_VIDEO))
             throw new InvalidOperationException("SDL_Init: " + SDL_GetError());
@@ -140,7 +140,7 @@ internal sealed class SdlSaver : IDisposable
                 var xid = _options.WindowId != 0 ? _options.WindowId : X11.RootWindow();
                 if (xid == 0) throw new InvalidOperationException("kein X11-Fenster zum Zeichnen (DISPLAY gesetzt?)");
                 var props = SDL_CreateProperties();
-                SDL_SetNumberProperty(props, (Utf8String)SDL_PROP_WINDOW_CREATE_X11_WINDOW_NUMBER, (long)xid);
+                SDL_SetNumberProperty(props, SDL_PROP_WINDOW_CREATE_X11_WINDOW_NUMBER, (long)xid);
                 var ext = SDL_CreateWindowWithProperties(props);
                 SDL_DestroyProperties(props);
                 if (ext == null) throw new InvalidOperationException($"X11-Fenster 0x{xid:x}: {SDL_GetError()}");
@@ -174,17 +174,17 @@ internal sealed class SdlSaver : IDisposable
             SDL_Rect b;
             if (!SDL_GetDisplayBounds(display, &b)) continue;
             var props = SDL_CreateProperties();
-            SDL_SetStringProperty(props, (Utf8String)SDL_PROP_WINDOW_CREATE_TITLE_STRING, "PixelPfusch");
-            SDL_SetNumberProperty(props, (Utf8String)SDL_PROP_WINDOW_CREATE_X_NUMBER, b.x);
-            SDL_SetNumberProperty(props, (Utf8String)SDL_PROP_WINDOW_CREATE_Y_NUMBER, b.y);
-            SDL_SetNumberProperty(props, (Utf8String)SDL_PROP_WINDOW_CREATE_WIDTH_NUMBER, b.w);
-            SDL_SetNumberProperty(props, (Utf8String)SDL_PROP_WINDOW_CREATE_HEIGHT_NUMBER, b.h);
-            SDL_SetBooleanProperty(props, (Utf8String)SDL_PROP_WINDOW_CREATE_BORDERLESS_BOOLEAN, true);
-            SDL_SetBooleanProperty(props, (Utf8String)SDL_PROP_WINDOW_CREATE_FULLSCREEN_BOOLEAN, true);
-            SDL_SetBooleanProperty(props, (Utf8String)SDL_PROP_WINDOW_CREATE_HIGH_PIXEL_DENSITY_BOOLEAN, true);
-            SDL_SetBooleanProperty(props, (Utf8String)SDL_PROP_WINDOW_CREATE_ALWAYS_ON_TOP_BOOLEAN, true);
+            SDL_SetStringProperty(props, SDL_PROP_WINDOW_CREATE_TITLE_STRING, "PixelPfusch");
+            SDL_SetNumberProperty(props, SDL_PROP_WINDOW_CREATE_X_NUMBER, b.x);
+            SDL_SetNumberProperty(props, SDL_PROP_WINDOW_CREATE_Y_NUMBER, b.y);
+            SDL_SetNumberProperty(props, SDL_PROP_WINDOW_CREATE_WIDTH_NUMBER, b.w);
+            SDL_SetNumberProperty(props, SDL_PROP_WINDOW_CREATE_HEIGHT_NUMBER, b.h);
+            SDL_SetBooleanProperty(props, SDL_PROP_WINDOW_CREATE_BORDERLESS_BOOLEAN, true);
+            SDL_SetBooleanProperty(props, SDL_PROP_WINDOW_CREATE_FULLSCREEN_BOOLEAN, true);
+            SDL_SetBooleanProperty(props, SDL_PROP_WINDOW_CREATE_HIGH_PIXEL_DENSITY_BOOLEAN, true);
+            SDL_SetBooleanProperty(props, SDL_PROP_WINDOW_CREATE_ALWAYS_ON_TOP_BOOLEAN, true);
             // Windows are created hidden and only shown once all are built.
-            SDL_SetBooleanProperty(props, (Utf8String)SDL_PROP_WINDOW_CREATE_HIDDEN_BOOLEAN, true);
+            SDL_SetBooleanProperty(props, SDL_PROP_WINDOW_CREATE_HIDDEN_BOOLEAN, true);
             var win = SDL_CreateWindowWithProperties(props);
             SDL_DestroyProperties(props);
             if (win == null) { AppLog.Info($"screensaver: window on display {(uint)display} failed: {SDL_GetError()}"); continue; }
@@ -330,11 +330,10 @@ internal sealed class SdlSaver : IDisposable
         SDL_Event e;
         while (SDL_PollEvent(&e))
         {
-            var type = e.Type;
             // During the grace period after start, input such as the key release that launched the
             // saver is ignored.
             bool grace = _sky.Elapsed < InputGraceSeconds;
-            switch (type)
+            switch (e.Type)
             {
                 case SDL_EventType.SDL_EVENT_QUIT:
                     Exit("quit");

@@ -36,7 +36,7 @@ public static class MonitorService
             if (!GetMonitorInfo(h, ref mi)) return true;
             var r = mi.rcMonitor;
             // A failed DPI query (HRESULT < 0) counts as 96 dpi.
-            double dpi = GetDpiForMonitor(h, MDT_EFFECTIVE_DPI, out var dx, out _) >= 0 && dx > 0 ? dx / 96.0 : 1;
+            double dpi = GetDpiForMonitor(h, MDT_EFFECTIVE_DPI, out var dpiX, out _) >= 0 && dpiX > 0 ? dpiX / 96.0 : 1;
             list.Add(new MonitorInfo(mi.szDevice, new Int32Rect(r.Left, r.Top, r.Right - r.Left, r.Bottom - r.Top), dpi, (mi.dwFlags & MONITORINFOF_PRIMARY) != 0));
             return true;
         }, 0);

@@ -204,14 +204,14 @@ public sealed class ScreensaverHost : System.IDisposable
             CheckKeys();
         }
 
-        var now2 = _sky.Now;
+        var skyNow = _sky.Now;
         foreach (var screen in _screens)
         {
             var site = screen.Site;
             if (site is null || !site.Active) continue;
             // A new frame is presented only when Tick reports one. Otherwise the window is
             // repainted only if the backdrop changed.
-            if (site.Tick(delta, now2, _settings.RealSky))
+            if (site.Tick(delta, skyNow, _settings.RealSky))
                 screen.Window.Present(site.Frame);
             else if (site.Backdrop.AnyDirty)
                 screen.Window.Present(null);
