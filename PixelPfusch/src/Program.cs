@@ -18,7 +18,7 @@ internal class Program
         var options = SaverOptions.Parse(args, Environment.GetEnvironmentVariable("XSCREENSAVER_WINDOW"));
         if (options.Help)
         {
-            Console.WriteLine(Usage);
+            Console.WriteLine(SaverOptions.Usage);
             return 0;
         }
         // A parse error exits with code 2 after printing the error and usage, separate from code 1
@@ -26,7 +26,7 @@ internal class Program
         if (options.Error is not null)
         {
             Console.Error.WriteLine(options.Error);
-            Console.Error.WriteLine(Usage);
+            Console.Error.WriteLine(SaverOptions.Usage);
             return 2;
         }
         if (options.ShowConfig)
@@ -55,20 +55,4 @@ internal class Program
             return 1;
         }
     }
-
-    private const string Usage =
-        """
-        PixelPfusch – Bildschirmschoner (macOS/Linux)
-
-          pixelpfusch                 Vollbild auf allen Bildschirmen, beliebige Eingabe beendet
-          pixelpfusch --window        im Fenster ausprobieren (Esc beendet)
-          pixelpfusch -root           als xscreensaver-Hack ($XSCREENSAVER_WINDOW bzw. Root-Fenster)
-          pixelpfusch -window-id ID   in ein vorhandenes X11-Fenster zeichnen
-
-          --seed N  --workers N  --speed 0-5  --scale N  --visitors 0-3  --primary-only
-                                      Einstellungen nur für diesen Start überschreiben
-          --config                    Pfad der Einstellungsdatei ausgeben (legt sie bei Bedarf an)
-          --screenshot DATEI.png [--after SEK]
-                                      Prüfwerkzeug: Bildschirminhalt nach SEK Sekunden speichern, dann beenden
-        """;
 }
